@@ -96,7 +96,7 @@ public static class AccountEndpoints
             // Both factors are required. A wrong password short-circuits, so Verify never runs
             // then. Any outcome other than Invalid is accepted. One message covers both failures.
             if (!AuthEndpoints.CheckPassword(user, body.Password)
-                || twoFactor.Verify(user.Id, body.Code) == TwoFactorVerifyOutcome.Invalid)
+                || twoFactor.Verify(user.Id, body.Code) == TwoFactorCheck.Invalid)
                 return ApiResults.Error(400, "Mot de passe ou code incorrect.");
 
             twoFactor.Disable(user.Id);

@@ -128,7 +128,7 @@ public static partial class AuthEndpoints
             }
 
             // Logins made with a recovery code are audited under their own event.
-            audit.Write(user.Id, result == TwoFactorCheck.RecoveryCode ? "auth.login_recovery_code" : "auth.login", null, ip);
+            audit.Write(user.Id, result == TwoFactorCheck.RecoveryCodeUsed ? "auth.login_recovery_code" : "auth.login", null, ip);
             users.RecordLogin(user.Id);
             await SignInAsync(http, user, remember);
             return Results.Ok(ToDto(user, roles));

@@ -57,7 +57,7 @@ public sealed class TwoFactorService
         var label = "BRANEREL GamePanel (" + Environment.MachineName + ")";
         var base32 = Totp.ToBase32(secret);
         var uri = $"otpauth://totp/{Uri.EscapeDataString(label)}:{Uri.EscapeDataString(user.Username)}" +
-                  $"?secret={base32}&issuer={Uri.EscapeDataString(label)}&digits={Totp.Digits}&period={Totp.Period}";
+                  $"?secret={base32}&issuer={Uri.EscapeDataString(label)}&digits={Totp.Digits}&period={Totp.PeriodSeconds}";
 
         // 生成本地 PNG data URI，避免再向第三方二维码服务发起跨站图片请求。
         var pngBytes = PngByteQRCodeHelper.GetQRCode(uri, QRCodeGenerator.ECCLevel.M, 6);

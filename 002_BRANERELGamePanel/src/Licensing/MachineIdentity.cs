@@ -16,7 +16,7 @@ public static class MachineIdentity
         string? guid = null;
         try
         {
-            using var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography");
+            using var key = Registry.LocalMachine?.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography");
             guid = key?.GetValue("MachineGuid") as string;
         }
         catch (Exception ex) when (ex is System.Security.SecurityException or UnauthorizedAccessException or IOException)

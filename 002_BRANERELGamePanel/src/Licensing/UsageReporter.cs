@@ -46,7 +46,7 @@ public sealed class UsageReporter : BackgroundService
                 try
                 {
                     // Version comes from the static import of SystemEndpoints.
-                    var ok = await server.PingAsync(licenses.ServerUrl, Version, licenses.Current.Edition,
+                    var ok = await server.PingAsync(licenses.ServerUrl, Api.SystemEndpoints.Version, licenses.Current.Edition,
                         instances.Count(), stoppingToken);
                     // The timestamp is stored in round-trip ISO 8601 and only when the server
                     // reports success.

@@ -224,17 +224,17 @@ public sealed class UpdateService
 			WindowStart: WindowStart,
 			WindowEnd: WindowEnd,
 			ServerUrl: ServerUrl,
-			DefaultUrl: store.Get(UrlKey) is null || store.Get(UrlKey)!.Length == 0,
-			LastCheckedAt: DateTimeOffset.TryParse(checkedRaw, out DateTimeOffset d) ? d : null,
+			IsDefaultServer: store.Get(UrlKey) is null || store.Get(UrlKey)!.Length == 0,
+			LastCheckAt: DateTimeOffset.TryParse(checkedRaw, out DateTimeOffset d) ? d : null,
 			LastError: store.Get(ErrorKey),
 			Available: manifest is null
 				? null
 				: new UpdateAvailable(manifest.Version, manifest.Released, manifest.Notes, manifest.Size),
 			Dismissed: manifest is not null && store.Get(DismissedKey) == manifest.Version,
-			Supported: options.IsWindowsService,
-			Downloaded: manifest is not null && File.Exists(InstallerPath(manifest.Version)),
-			RunningJobId: jobs.FindRunning(JobKey)?.Id,
-			Local: false,
+			CanInstall: options.IsWindowsService,
+			InstallerReady: manifest is not null && File.Exists(InstallerPath(manifest.Version)),
+			JobId: jobs.FindRunning(JobKey)?.Id,
+			DevelopmentKey: false,
 			KeyFingerprint: KeyFingerprintOf(options.PublicKeyPem),
 			History: History());
 	}
