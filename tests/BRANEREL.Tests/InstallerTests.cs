@@ -13,6 +13,14 @@ public sealed class InstallerTests : IDisposable
     private string Data => Path.Combine(_root, "data");
     public void Dispose() => Directory.Delete(_root, true);
 
+    /// <summary>A port nothing listens on (another panel may run on this machine).</summary>
+    internal static int FreePort()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        return ((IPEndPoint)listener.LocalEndpoint).Port;
+    }
+
     private static Func<Stream> Payload(bool valid) => () =>
     {
         var ms = new MemoryStream();
@@ -25,16 +33,16 @@ public sealed class InstallerTests : IDisposable
     };
 
     [Theory]
-    [InlineData("", "data", null, 9443, "Choisis le dossier d'installation.")]
-    [InlineData("rel/app", "data", null, 9443, "doit être un chemin complet")]
-    [InlineData("app", "app/data", null, 9443, "distinct du dossier d'installation")]
-    [InlineData("app", "data", "app/servers", 9443, "serveurs de jeu ne peut pas être dans")]
+    [InlineData("", "data", null, 0, "Choisis le dossier d'installation.")]
+    [InlineData("rel/app", "data", null, 0, "doit être un chemin complet")]
+    [InlineData("app", "app/data", null, 0, "distinct du dossier d'installation")]
+    [InlineData("app", "data", "app/servers", 0, "serveurs de jeu ne peut pas être dans")]
     [InlineData("app", "data", null, 80, "compris entre 1024 et 65535")]
-    [InlineData("app", "data", "servers", 9443, null)]
+    [InlineData("app", "data", "servers", 0, null)]
     public void Validate_reports_each_problem(string dir, string data, string? servers, int port, string? expected)
     {
         string Full(string p) => p.Length == 0 || p.StartsWith("rel") ? p : Path.Combine(_root, p);
-        var problems = new InstallOptions(Full(dir), Full(data), servers is null ? null : Full(servers), port).Validate(null);
+        var problems = new InstallOptions(Full(dir), Full(data), servers is null ? null : Full(servers), port == 0 ? FreePort() : port).Validate(null);
         if (expected is null) Assert.Empty(problems);
         else Assert.Contains(problems, p => p.Contains(expected));
     }
@@ -55,14 +63,15 @@ public sealed class InstallerTests : IDisposable
     {
         var log = new List<string>();
         PanelProbe panel = (_, _, _, _) => { File.WriteAllText(Path.Combine(Data, "setup-token.txt"), "K7QF-3MXA\n"); return Task.FromResult(true); };
+        var port = FreePort();
         var result = await new Installer(new DryRunHostOps(), Payload(true), log.Add, true, panel)
-            .RunAsync(new InstallOptions(Dir, Data, null, 9443), null);
+            .RunAsync(new InstallOptions(Dir, Data, null, port), null);
 
-        Assert.Equal(new InstallResult(true, "K7QF-3MXA", "https://localhost:9443", false, null), result);
+        Assert.Equal(new InstallResult(true, "K7QF-3MXA", $"https://localhost:{port}", false, null), result);
         Assert.Equal("<p>", File.ReadAllText(Path.Combine(Dir, "wwwroot", "index.html")));
         Assert.Contains($"2 fichiers copiés dans {Dir}.", log);
         var panelJson = JsonDocument.Parse(File.ReadAllText(Path.Combine(Dir, "appsettings.local.json"))).RootElement.GetProperty("Panel");
-        Assert.Equal(9443, panelJson.GetProperty("Port").GetInt32());
+        Assert.Equal(port, panelJson.GetProperty("Port").GetInt32());
         Assert.Equal(Data, panelJson.GetProperty("DataDir").GetString());
         Assert.False(panelJson.TryGetProperty("ServersRoot", out _));
         Assert.Null(UpdateOutcome.Read(Data));

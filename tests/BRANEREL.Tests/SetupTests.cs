@@ -23,6 +23,8 @@ public sealed class SetupTests : IDisposable
         // The wizard needs a display: xvfb-run gives it one.
         var display = args[0] == "xvfb-run";
         var info = new ProcessStartInfo(display ? "xvfb-run" : "mono") { UseShellExecute = false };
+        // Mono's emulated registry, kept apart from any install made on this machine.
+        info.Environment["MONO_REGISTRY_PATH"] = Path.Combine(_root, "registry");
         foreach (var a in display ? (string[])["-a", "mono", SetupExe(), .. args[1..]] : [SetupExe(), .. args, "/LOG=" + log])
             info.ArgumentList.Add(a);
         using var process = Process.Start(info)!;
@@ -42,12 +44,12 @@ public sealed class SetupTests : IDisposable
     [Fact]
     public void Silent_dry_run_logs_every_step_and_writes_nothing()
     {
-        var dir = Path.Combine(_root, "app");
-        var (code, log) = Run("/S", "/DRYRUN", "/DIR=" + dir, "/DATA=" + Path.Combine(_root, "data"), "/PORT=9443", "/PAYLOAD=" + Payload());
+        var (dir, port) = (Path.Combine(_root, "app"), InstallerTests.FreePort());
+        var (code, log) = Run("/S", "/DRYRUN", "/DIR=" + dir, "/DATA=" + Path.Combine(_root, "data"), "/PORT=" + port, "/PAYLOAD=" + Payload());
         Assert.Equal(0, code);
         Assert.Contains($"2 fichiers copiés dans {dir}.", log);
         Assert.Contains("[simulation] Démarrage du service BRANEREL GamePanel", log);
-        Assert.EndsWith("Panneau : https://localhost:9443", log.TrimEnd());
+        Assert.EndsWith("Panneau : https://localhost:" + port, log.TrimEnd());
         Assert.False(Directory.Exists(dir));
     }
 
