@@ -1,7 +1,6 @@
 using System.Security.Claims;
 using BRANEREL.GamePanel.Auth;
 using BRANEREL.GamePanel.Backups;
-using BRANEREL.GamePanel.Files;
 using BRANEREL.GamePanel.Games;
 using BRANEREL.GamePanel.Infrastructure;
 using BRANEREL.GamePanel.Instances;

@@ -529,7 +529,7 @@ public sealed partial class BackupService
 
         return _servers.StartCreate(
             request,
-            onCreated: async (created, job, ct) =>
+            afterProvision: async (created, job, ct) =>
             {
                 job.Log("Remise en place de la sauvegarde dans la nouvelle instance…");
                 job.SetProgress(0);

@@ -6,4 +6,4 @@ namespace BRANEREL.GamePanel.Backups;
 /// <param name="Received">已接收字节数</param>
 /// <param name="Backup">完成后的备份记录</param>
 /// <param name="Error">失败原因</param>
-public sealed record UploadResult(int Status, bool Done, long Received, BackupRecord? Backup, string? Error);
+public sealed record UploadResult(int Status, bool Done, long Received, BackupRecord? Backup = null, string? Error = null);

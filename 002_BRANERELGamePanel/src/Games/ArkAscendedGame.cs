@@ -48,13 +48,13 @@ public sealed class ArkAscendedGame : ConfiguredGame
     public override IReadOnlyList<MapInfo> Maps(string masterDir) => KnownMaps;
 
     // Ports : jeu UDP, requête UDP, RCon TCP.
-    protected override PortRole GameRole => new(7777, Udp: true, Tcp: false, CrossFirewall: true, Increment: 10);
-    protected override PortRole QueryRole => new(27015, Udp: true, Tcp: false, CrossFirewall: true, Increment: 10);
+    protected override PortRole GameRole => new(7777, Udp: true, Tcp: false, Firewall: true, Stride: 10);
+    protected override PortRole QueryRole => new(27015, Udp: true, Tcp: false, Firewall: true, Stride: 10);
     /// <summary>
     /// RCon is the only TCP role and the only one with CrossFirewall false, which matches its
     /// "local" label.
     /// </summary>
-    protected override PortRole RconRole => new(27020, Udp: false, Tcp: true, CrossFirewall: false, Increment: 10);
+    protected override PortRole RconRole => new(27020, Udp: false, Tcp: true, Firewall: false, Stride: 10);
     protected override string GameLabel => "Port de jeu (UDP)";
     protected override string QueryLabel => "Port de requête (UDP)";
     protected override string RconLabel => "Port RCon (TCP, local)";

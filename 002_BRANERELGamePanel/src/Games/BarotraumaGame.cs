@@ -30,8 +30,8 @@ public sealed class BarotraumaGame : ConfiguredGame
         + "« serversettings.xml » (bouton Fichiers).";
 
     // Le jeu écoute sur le port de jeu (UDP) et publie la requête sur le port de requête (UDP).
-    protected override PortRole GameRole => new(27015, Udp: true, Tcp: false, CrossFirewall: true, Increment: 10);
-    protected override PortRole QueryRole => new(27016, Udp: true, Tcp: false, CrossFirewall: true, Increment: 10);
+    protected override PortRole GameRole => new(27015, Udp: true, Tcp: false, Firewall: true, Stride: 10);
+    protected override PortRole QueryRole => new(27016, Udp: true, Tcp: false, Firewall: true, Stride: 10);
     protected override string GameLabel => "Port de jeu (UDP)";
     protected override string QueryLabel => "Port de requête (UDP)";
 

@@ -33,12 +33,12 @@ public sealed class ConanGame : ConfiguredGame
         + "Le serveur utilise le port de jeu et le suivant (UDP).";
 
     // Le jeu utilise le port de jeu et le port suivant (UDP) ; la requête Steam passe par le port de requête.
-    protected override PortRole GameRole => new(7777, Udp: true, Tcp: false, CrossFirewall: true, Increment: 10);
+    protected override PortRole GameRole => new(7777, Udp: true, Tcp: false, Firewall: true, Stride: 10);
     /// <summary>
     /// Offset 1 from the game port: with the default 7777, port 7778 is also opened over UDP.
     /// </summary>
-    protected override IReadOnlyList<ExtraPort> ExtraPorts { get; } = new[] { new ExtraPort(1, Udp: true, Tcp: false, CrossFirewall: true) };
-    protected override PortRole QueryRole => new(27015, Udp: true, Tcp: false, CrossFirewall: true, Increment: 10);
+    protected override IReadOnlyList<ExtraPort> ExtraPorts { get; } = new[] { new ExtraPort(1, Udp: true, Tcp: false, Firewall: true) };
+    protected override PortRole QueryRole => new(27015, Udp: true, Tcp: false, Firewall: true, Stride: 10);
     protected override string GameLabel => "Port de jeu (UDP, le port suivant est aussi utilisé)";
     protected override string QueryLabel => "Port de requête (UDP)";
 

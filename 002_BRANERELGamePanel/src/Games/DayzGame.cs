@@ -254,7 +254,7 @@ public sealed partial class DayzGame : GameDefinition
             "modifie-les depuis « Réglages »."),
         new EditableFileDef("whitelist.txt", "instance.control",
             "Un identifiant Steam64 par ligne (17 chiffres). N'a d'effet que si la liste blanche est activée ci-dessous.",
-            ControlText: "Activer la liste blanche (seuls les joueurs listés peuvent rejoindre)"),
+            ToggleLabel: "Activer la liste blanche (seuls les joueurs listés peuvent rejoindre)"),
         new EditableFileDef("ban.txt", "instance.control",
             "Un identifiant Steam64 par ligne : ces joueurs ne peuvent plus rejoindre le serveur."),
     ];

@@ -1,7 +1,7 @@
 namespace BRANEREL.GamePanel.Games;
 
 /// <summary>A declared network endpoint (PRD §5.5.2 / §6.2).</summary>
-public sealed record GamePort(int Port, bool Udp, bool Tcp);
+public sealed record GamePort(int Port, bool Udp = true, bool Tcp = true);
 
 /// <summary>Display names for the three port roles.</summary>
 public sealed record PortLabels(string Game, string? Query, string? Rcon);

@@ -63,7 +63,7 @@ public sealed class IcarusGame : ConfiguredGame
 
     public override IReadOnlyList<EditableFileDef> EditableFiles =>
     [
-        new("ServerSettings.ini", "instance.config", "Réglages du serveur. Le nom, les mots de passe et les places sont remis à leur valeur du panneau à l'enregistrement.", Setup: SettingsFile),
+        new("ServerSettings.ini", "instance.config", "Réglages du serveur. Le nom, les mots de passe et les places sont remis à leur valeur du panneau à l'enregistrement.", Path: SettingsFile),
     ];
 
     /// <summary>

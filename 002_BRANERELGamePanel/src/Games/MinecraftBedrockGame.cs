@@ -72,9 +72,9 @@ public sealed class MinecraftBedrockGame : ConfiguredGame
             string zip = Path.Combine(masterDir, "bedrock-download.zip");
             try
             {
-                await Downloads.DownloadFileAsync(url, zip, job, version, ct: ct);
+                await Downloads.DownloadFileAsync(url, zip, job, version, null, ct);
                 job.Log("Installation du serveur…");
-                await Task.Run(() => Downloads.ExtractZip(zip, masterDir, keepExisting: false), ct);
+                await Task.Run(() => Downloads.ExtractZip(zip, masterDir, stripTop: false), ct);
                 // The version is recorded only after extraction succeeds. A failed run leaves the
                 // old marker, so the next run downloads again.
                 ConfigEdit.WriteAtomic(Path.Combine(masterDir, "branerel-version.txt"), version);

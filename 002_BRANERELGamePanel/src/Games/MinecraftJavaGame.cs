@@ -244,7 +244,7 @@ public sealed partial class MinecraftJavaGame : ConfiguredGame
         new("bukkit.yml", "instance.config",
             "Réglages Bukkit (apparitions, sauvegarde automatique…). Créé au premier démarrage."),
         new("paper-global.yml", "instance.config",
-            "Réglages avancés de Paper. Créé au premier démarrage.", RelativePath: @"config\paper-global.yml"),
+            "Réglages avancés de Paper. Créé au premier démarrage.", Path: @"config\paper-global.yml"),
     };
 
     /// <summary>

@@ -79,7 +79,7 @@ public sealed class MordhauGame : ConfiguredGame
     {
         new EditableFileDef("Game.ini", "instance.config",
             "Réglages du serveur, des cartes et des règles. Le nom, les mots de passe et les places "
-            + "sont remis à leur valeur du panneau à l'enregistrement.", RelativePath: GameIni),
+            + "sont remis à leur valeur du panneau à l'enregistrement.", Path: GameIni),
     };
 
     /// <summary>

@@ -34,8 +34,8 @@ public sealed class PalworldGame : ConfiguredGame
     public override string Notice => "Palworld demande beaucoup de mémoire (8 Go ou plus par serveur). Les règles de jeu (taux d'expérience, de capture, mort…) sont dans PalWorldSettings.ini (bouton Fichiers) ; le panneau n'y modifie que le nom, les mots de passe, les places et les ports.";
 
     // RCon is always on, gated by the administrator password, and only reachable locally.
-    protected override PortRole GameRole { get; } = new(8211, Udp: true, Internal: false, Upnp: true, Replicas: 10);
-    protected override PortRole RconRole { get; } = new(25575, Udp: false, Internal: true, Upnp: false, Replicas: 1);
+    protected override PortRole GameRole { get; } = new(8211, Udp: true, Tcp: false, Firewall: true, Stride: 10);
+    protected override PortRole RconRole { get; } = new(25575, Udp: false, Tcp: true, Firewall: false, Stride: 1);
     protected override string GameLabel => "Port de jeu (UDP)";
     protected override string RconLabel => "Port RCon (TCP, local)";
 
@@ -88,7 +88,7 @@ public sealed class PalworldGame : ConfiguredGame
     [
         new("PalWorldSettings.ini", "instance.config",
             "Règles du monde (taux d'expérience, de capture, mort, PvP…) sur une seule ligne « OptionSettings ». Le nom, les mots de passe, les places et les ports sont remis à leur valeur du panneau à l'enregistrement.",
-            RelativePath: SettingsRelative),
+            Path: SettingsRelative),
     ];
 
     /// <summary>

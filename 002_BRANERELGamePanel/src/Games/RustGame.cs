@@ -32,9 +32,9 @@ public sealed class RustGame : ConfiguredGame
     public override string Notice => "Le premier démarrage génère la carte (plusieurs minutes) et demande 6 Go de mémoire ou plus. La taille de la carte se choisit à la création et ne change plus ensuite. Les administrateurs se donnent par identifiant Steam (fichier users.cfg, bouton Fichiers).";
 
     // Defaults: game 28015, RCon game + 1, query game + 2.
-    protected override PortRole GameRole { get; } = new(28015, Udp: true, Internal: false, Upnp: true, Replicas: 10);
-    protected override PortRole QueryRole { get; } = new(28017, Udp: true, Internal: false, Upnp: true, Replicas: 10);
-    protected override PortRole RconRole { get; } = new(28016, Udp: false, Internal: true, Upnp: false, Replicas: 10);
+    protected override PortRole GameRole { get; } = new(28015, Udp: true, Tcp: false, Firewall: true, Stride: 10);
+    protected override PortRole QueryRole { get; } = new(28017, Udp: true, Tcp: false, Firewall: true, Stride: 10);
+    protected override PortRole RconRole { get; } = new(28016, Udp: false, Tcp: true, Firewall: false, Stride: 10);
     protected override string GameLabel => "Port de jeu (UDP)";
     protected override string QueryLabel => "Port de requête (UDP)";
     protected override string RconLabel => "Port RCon (TCP, local)";
@@ -138,10 +138,10 @@ public sealed class RustGame : ConfiguredGame
     [
         new("server.cfg", "instance.config",
             "Commandes exécutées au démarrage (une par ligne, par exemple « server.description \"...\" » ou « decay.scale 0.5 »). Le fichier n'existe qu'après le premier démarrage.",
-            RelativePath: @"server\" + Identity + @"\cfg\server.cfg"),
+            Path: @"server\" + Identity + @"\cfg\server.cfg"),
         new("users.cfg", "instance.control",
             "Administrateurs et modérateurs : « ownerid <Steam64> \"nom\" » ou « moderatorid <Steam64> \"nom\" », un par ligne.",
-            RelativePath: @"server\" + Identity + @"\cfg\users.cfg"),
+            Path: @"server\" + Identity + @"\cfg\users.cfg"),
     ];
 
     /// <summary>The same fixed list for every install.</summary>

@@ -36,7 +36,7 @@ public sealed class ScumGame : ConfiguredGame
         "« ServerSettings.ini » (bouton Fichiers) ; le panneau n'y modifie que le nom, le mot de " +
         "passe et les places. Le serveur utilise le port de jeu et les deux suivants (UDP).";
 
-    protected override PortRole GameRole => new(DefaultGame: 7777, Udp: true, Tcp: false, Required: true, Min: 10);
+    protected override PortRole GameRole => new(Base: 7777, Udp: true, Tcp: false, Firewall: true, Stride: 10);
     /// <summary>
     /// Offsets from the game port. Game port 7777 also occupies 7778 and 7779, UDP only.
     /// </summary>
@@ -45,7 +45,7 @@ public sealed class ScumGame : ConfiguredGame
     /// <summary>
     /// The default of 27015 is separate from the game port range. It is UDP only.
     /// </summary>
-    protected override PortRole QueryRole => new(DefaultGame: 27015, Udp: true, Tcp: false, Required: true, Min: 10); // Steam query
+    protected override PortRole QueryRole => new(Base: 27015, Udp: true, Tcp: false, Firewall: true, Stride: 10); // Steam query
     protected override string GameLabel => "Port de jeu (UDP, +1 et +2 aussi utilisés)";
     protected override string QueryLabel => "Port de requête (UDP)";
 

@@ -31,13 +31,13 @@ public sealed class SevenDaysGame : ConfiguredGame
         "minutes. Les autres réglages (difficulté, hordes, zones de construction…) sont dans serverconfig.xml (bouton Fichiers). " +
         "L'accès telnet est protégé par un mot de passe propre à l'instance et son port n'est pas ouvert sur le pare-feu.";
 
-    protected override PortRole GameRole => new(26900, Udp: true, Tcp: true, Lan: true, 10);
+    protected override PortRole GameRole => new(26900, Udp: true, Tcp: true, Firewall: true, 10);
 
     /// <summary>7DTD utilise aussi les ports de jeu + 1 à + 3.</summary>
     protected override IReadOnlyList<ExtraPort> ExtraPorts =>
         [new(1, true, false, true), new(2, true, false, true), new(3, true, false, true)];
 
-    protected override PortRole RconRole => new(8081, Udp: false, Tcp: true, Lan: false, 1);
+    protected override PortRole RconRole => new(8081, Udp: false, Tcp: true, Firewall: false, 1);
     protected override string GameLabel => "Port de jeu (UDP/TCP, +1 à +3 aussi utilisés)";
     protected override string RconLabel => "Port telnet (TCP, local)";
 

@@ -24,13 +24,13 @@ public sealed class SonsOfTheForestGame : ConfiguredGame
     public override string? Notice => "Le jeu limite le serveur à 8 joueurs. Les règles de la partie (difficulté, mode) sont dans " +
         "« dedicatedserver.cfg » (bouton Fichiers). Trois ports UDP sont utilisés : jeu, requête et synchronisation.";
 
-    protected override PortRole GameRole => new(8766, Udp: true, Tcp: false, Lan: true, 10);
-    protected override PortRole QueryRole => new(27016, Udp: true, Tcp: false, Lan: true, 10);
+    protected override PortRole GameRole => new(8766, Udp: true, Tcp: false, Firewall: true, 10);
+    protected override PortRole QueryRole => new(27016, Udp: true, Tcp: false, Firewall: true, 10);
     /// <summary>
     /// The sync port takes the RCon role, so it gets its own reserved and configurable number, even
     /// though no RCon console is used.
     /// </summary>
-    protected override PortRole RconRole => new(9700, Udp: true, Tcp: false, Lan: true, 10); // Blob Sync
+    protected override PortRole RconRole => new(9700, Udp: true, Tcp: false, Firewall: true, 10); // Blob Sync
     protected override string GameLabel => "Port de jeu (UDP)";
     protected override string QueryLabel => "Port de requête (UDP)";
     protected override string RconLabel => "Port de synchronisation (UDP)";

@@ -33,7 +33,7 @@ public abstract class SourceGame : ConfiguredGame
     /// RCon has no port role of its own here. It always follows the game port number (extra port at
     /// offset 0).
     /// </summary>
-    protected override PortRole GameRole => new(27015, Udp: true, Tcp: false, Lan: true, 10);
+    protected override PortRole GameRole => new(27015, Udp: true, Tcp: false, Firewall: true, 10);
 
     // La console RCon : même numéro que le port de jeu, en TCP, en local.
     protected override IReadOnlyList<ExtraPort> ExtraPorts => [new(0, false, true, false)];

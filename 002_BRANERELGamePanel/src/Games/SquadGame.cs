@@ -29,9 +29,9 @@ public sealed class SquadGame : ConfiguredGame
         "les fichiers de configuration (bouton Fichiers) ; le panneau n'y modifie que le nom et les places. " +
         "Le serveur utilise le port de jeu, le port de requête et un port RCon local (TCP).";
 
-    protected override PortRole GameRole => new(7787, Udp: true, Tcp: false, Lan: true, 10);
-    protected override PortRole QueryRole => new(27165, Udp: true, Tcp: false, Lan: true, 10);
-    protected override PortRole RconRole => new(21114, Udp: false, Tcp: true, Lan: false, 10);
+    protected override PortRole GameRole => new(7787, Udp: true, Tcp: false, Firewall: true, 10);
+    protected override PortRole QueryRole => new(27165, Udp: true, Tcp: false, Firewall: true, 10);
+    protected override PortRole RconRole => new(21114, Udp: false, Tcp: true, Firewall: false, 10);
     protected override string GameLabel => "Port de jeu (UDP)";
     protected override string QueryLabel => "Port de requête (UDP)";
     protected override string RconLabel => "Port RCon (TCP, local)";

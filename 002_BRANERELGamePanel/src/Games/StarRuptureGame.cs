@@ -78,14 +78,14 @@ public sealed class StarRuptureGame : GameDefinition
     }
 
     public override IReadOnlyList<GamePort> OwnedPorts(PortSet set) =>
-        [new GamePort(set.Game, UdpInternet: true, UdpLan: true)];
+        [new GamePort(set.Game, Udp: true, Tcp: true)];
 
     /// <summary>
     /// Unlike OwnedPorts, the firewall rule sets UdpLan to false and opens the port for internet
     /// UDP only.
     /// </summary>
     public override IReadOnlyList<GamePort> FirewallPorts(PortSet set) =>
-        [new GamePort(set.Game, UdpInternet: true, UdpLan: false)];
+        [new GamePort(set.Game, Udp: true, Tcp: false)];
 
     public override IEnumerable<string> Arguments(Instance i, IReadOnlyList<ModLaunch> mods)
     {

@@ -58,7 +58,7 @@ public sealed class UnturnedGame : ConfiguredGame
     }
 
     // le jeu écoute en UDP sur le port de jeu et sur le port suivant (2 ports réservés)
-    protected override PortRole GameRole => new(27015, udpInternet: true, udpLan: false, penalty: 10);
+    protected override PortRole GameRole => new(27015, Udp: true, Tcp: false, Stride: 10);
     protected override IReadOnlyList<ExtraPort> ExtraPorts => [new ExtraPort(1, true, false)];
     protected override string GameLabel => "Port de requête (UDP, le port suivant sert au jeu)";
 

@@ -30,8 +30,8 @@ public sealed class VRisingGame : ConfiguredGame
     /// <summary>
     /// These are two separate UDP ports, 9876 and 9877 by default, each with its own label.
     /// </summary>
-    protected override PortRole GameRole => new(9876, true, false, penalty: 10);
-    protected override PortRole QueryRole => new(9877, true, false, penalty: 10);
+    protected override PortRole GameRole => new(9876, true, false, Stride: 10);
+    protected override PortRole QueryRole => new(9877, true, false, Stride: 10);
     protected override string GameLabel => "Port de jeu (UDP)";
     protected override string QueryLabel => "Port de requête (UDP)";
 

@@ -32,7 +32,7 @@ public sealed class ValheimGame : ConfiguredGame
         "nom du serveur. Le nombre de places est fixé par le jeu (10). Les administrateurs se donnent " +
         "par identifiant Steam dans « save\\adminlist.txt » (bouton Fichiers) ; le monde porte le nom de l'instance.";
 
-    protected override PortRole GameRole => new(2456, true, false, penalty: 10);
+    protected override PortRole GameRole => new(2456, true, false, Stride: 10);
     /// <summary>
     /// With 2456 the instance reserves 2456, 2457 and 2458 over UDP.
     /// </summary>

@@ -246,7 +246,7 @@ public sealed partial class GameServerService
         var job = _jobs.Start(game.Id + "-master", $"{verb} du serveur {game.Name}", async (j, ct) =>
         {
             await InstallMasterAsync(game, j, false, ct);
-        }, timeout: TimeSpan.FromHours(4));
+        }, maxDuration: TimeSpan.FromHours(4));
         return (job, null);
     }
 

@@ -1,6 +1,5 @@
 using System.Text;
 using BRANEREL.GamePanel.Games;
-using BRANEREL.GamePanel.Services;
 
 namespace BRANEREL.GamePanel.Instances;
 

@@ -196,7 +196,7 @@ public sealed class WorkshopUpdater : BackgroundService
                     return "Une instance n'a pas pu être arrêtée : mise à jour annulée.";
             }
 
-            var (job, error) = _gameServers.StartMasterInstall(GameCatalog.Dayz);
+            var (job, error) = _gameServers.StartMasterInstall(GameCatalog.Dayz, null);
             if (job is null) return error;
             await WaitAsync(job, log, ct);
             if (job.State != JobState.Succeeded)
