@@ -35,7 +35,7 @@ internal sealed partial class FtpSession
         }
 
         var temp = realPath + "." + Guid.NewGuid().ToString("N")[..8] + FtpPaths.UploadSuffix;
-        FileStream file = null;
+        FileStream? file = null;
         try
         {
             var existing = File.Exists(realPath) ? new FileInfo(realPath).Length : 0;
@@ -64,14 +64,14 @@ internal sealed partial class FtpSession
         }
 
         bool received;
-        await using (file)
+        await using (var output = file)
         {
             received = await RunTransferAsync("Réception de " + name + ".", async (stream, cts) =>
             {
                 try
                 {
-                    await CopyAsync(stream, file, cts);
-                    await file.FlushAsync(cts.Token);
+                    await CopyAsync(stream, output, cts);
+                    await output.FlushAsync(cts.Token);
                 }
                 catch (IOException e) when (IsDiskFull(e))
                 {

@@ -59,7 +59,7 @@ public sealed class ZomboidGame : ConfiguredGame
     };
 
     public override void ApplyConfig(Instance instance) =>
-        ConfigEdit.IniSet(Combine(instance, ServerIni), null, Managed(instance), null);
+        ConfigEdit.IniSet(Combine(instance, ServerIni), null!, Managed(instance));
 
     public override IReadOnlyList<EditableFileDef> EditableFiles =>
     [
