@@ -150,10 +150,11 @@ internal class Program
         // Keys persist in KeysDir under machine-wide DPAPI, so session cookies survive restarts
         // but not a move to another machine. Changing the application name makes existing cookies
         // unreadable.
-        builder.Services.AddDataProtection()
+        var dataProtection = builder.Services.AddDataProtection()
             .SetApplicationName("MideZa")
-            .PersistKeysToFileSystem(new DirectoryInfo(paths.KeysDir))
-            .ProtectKeysWithDpapi(protectToLocalMachine: true);
+            .PersistKeysToFileSystem(new DirectoryInfo(paths.KeysDir));
+        if (OperatingSystem.IsWindows())
+            dataProtection.ProtectKeysWithDpapi(protectToLocalMachine: true);
 
         builder.Services.AddAuthentication("Cookies")
             .AddCookie(options =>
@@ -284,6 +285,7 @@ internal class Program
         app.MapWorkshopEndpoints();
         app.MapFtpEndpoints();
         app.MapSystemEndpoints();
+        app.MapJobEndpoints();
 
         // Only unmatched /api paths get this JSON error; other unknown paths keep the default
         // response.
