@@ -50,6 +50,8 @@ internal sealed class PanelFactory : WebApplicationFactory<Program>
 
 public class PanelEndpointsTests
 {
+    private const string FactoryPassword = PanelFactory.Password;
+
     private static async Task<JsonElement> Json(HttpResponseMessage response, HttpStatusCode expected = HttpStatusCode.OK)
     {
         var text = await response.Content.ReadAsStringAsync();
@@ -57,8 +59,8 @@ public class PanelEndpointsTests
         return text.Length == 0 ? default : JsonDocument.Parse(text).RootElement.Clone();
     }
 
-    private static Task<JsonElement> Get(HttpClient c, string url, HttpStatusCode expected = HttpStatusCode.OK) =>
-        c.GetAsync(url).ContinueWith(t => Json(t.Result, expected)).Unwrap();
+    private static async Task<JsonElement> Get(HttpClient c, string url, HttpStatusCode expected = HttpStatusCode.OK) =>
+        await Json(await c.GetAsync(url), expected);
 
     private static async Task<JsonElement> Send(HttpClient c, string method, string url, object? body,
         HttpStatusCode expected = HttpStatusCode.OK)
@@ -93,8 +95,6 @@ public class PanelEndpointsTests
         var users = (UserStore)panel.Services.GetService(typeof(UserStore))!;
         Assert.True(BRANEREL.GamePanel.Api.AuthEndpoints.CheckPassword(users.FindByUsername("admin"), "nouveau-mot-de-passe"));
     }
-
-    private const string FactoryPassword = PanelFactory.Password;
 
     [Fact]
     public async Task TwoFactorSignInWithTotpAndRecoveryCodes()
