@@ -4,6 +4,7 @@ using BRANEREL.GamePanel.Games;
 
 namespace BRANEREL.Tests;
 
+[Collection("Game ports")]
 public class GamesTests
 {
     [Fact]

@@ -86,6 +86,8 @@ public sealed class StandInPanel : IAsyncLifetime
     }
 }
 
+// Its game servers take ports from the same allocator as GamesTests: not run side by side.
+[Collection("Game ports")]
 public class StandInJobsTests(StandInPanel panel) : IClassFixture<StandInPanel>
 {
     private HttpClient C => panel.Client;
