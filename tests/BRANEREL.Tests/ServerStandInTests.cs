@@ -82,7 +82,7 @@ public sealed class StandInPanel : IAsyncLifetime
         var config = AppContext.BaseDirectory.Split(Path.DirectorySeparatorChar).SkipWhile(s => s != "bin").ElementAt(1);
         var dll = Path.Combine(Repo, "002_BRANERELGamePanel", "bin", config, "net10.0", "BRANEREL_GamePanel.dll");
         Run("dotnet", $"{dll} --Panel:DataDir={Data} --Panel:ServersRoot={Root}/servers --Panel:Port={_port} " +
-            $"--Steam:WebApiUrl=http://127.0.0.1:{steamApi} --Panel:UsagePingDelaySeconds=8", Root);
+            $"--Steam:WebApiUrl=http://127.0.0.1:{steamApi} --Panel:UsagePingDelaySeconds=15", Root);
 
         Http = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, _, _, _) => true })
             { BaseAddress = new Uri($"https://127.0.0.1:{_port}"), Timeout = TimeSpan.FromSeconds(30) };
@@ -95,7 +95,7 @@ public sealed class StandInPanel : IAsyncLifetime
         var token = File.ReadAllText(Path.Combine(Data, "setup-token.txt")).Trim();
         await Call("POST", "/api/setup", new { token, username = "admin", password = "motdepasse-solide" });
         await Call("POST", "/api/auth/login", new { username = "admin", password = "motdepasse-solide" });
-        // Before the first usage report (8 s after start): it goes to the stand-in.
+        // Before the first usage report (15 s after start): it goes to the stand-in.
         await Call("PUT", "/api/license/server", new { url = $"http://127.0.0.1:{LicensePort}" });
 
         await Call("PUT", "/api/steam/dir", new { path = Path.Combine(Root, "steam", "steamcmd") });
