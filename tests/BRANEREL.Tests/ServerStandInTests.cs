@@ -183,6 +183,7 @@ public sealed class StandInPanel : IAsyncLifetime
     }
 }
 
+[Collection("Game ports")]
 public class ServerStandInTests(StandInPanel panel) : IClassFixture<StandInPanel>
 {
     private string I => $"/api/instances/{panel.InstanceId}";
