@@ -16,7 +16,7 @@ namespace BRANEREL.Tests;
 
 /// <summary>The built panel as a real process, the stand-ins of stubs/ on free loopback ports, one signed-in
 /// admin and one DayZ instance made through the API (SteamCMD stand-in, master install, create).</summary>
-public sealed class StandInPanel : IAsyncLifetime
+public sealed class StandInServers : IAsyncLifetime
 {
     public static readonly string Repo = FindRepo();
     public readonly string Root = Directory.CreateTempSubdirectory("brn-standin-").FullName;
@@ -184,7 +184,7 @@ public sealed class StandInPanel : IAsyncLifetime
 }
 
 [Collection("Game ports")]
-public class ServerStandInTests(StandInPanel panel) : IClassFixture<StandInPanel>
+public class ServerStandInTests(StandInServers panel) : IClassFixture<StandInServers>
 {
     private string I => $"/api/instances/{panel.InstanceId}";
 
@@ -202,7 +202,7 @@ public class ServerStandInTests(StandInPanel panel) : IClassFixture<StandInPanel
         Assert.Equal("Community", check.GetProperty("license").GetProperty("current").GetProperty("edition").GetString());
         var removed = await panel.Call("DELETE", "/api/license");
         Assert.Equal("community", removed.GetProperty("license").GetProperty("license").GetProperty("state").GetString());
-        await StandInPanel.Until(() => Task.FromResult(File.Exists(Path.Combine(panel.Root, "lic", "pings.log"))), 30, "signal d'usage");
+        await StandInServers.Until(() => Task.FromResult(File.Exists(Path.Combine(panel.Root, "lic", "pings.log"))), 30, "signal d'usage");
         Assert.Contains("\"edition\": \"Community\"", File.ReadAllText(Path.Combine(panel.Root, "lic", "pings.log")));
     }
 
@@ -238,7 +238,7 @@ public class ServerStandInTests(StandInPanel panel) : IClassFixture<StandInPanel
         Assert.True(service.Status().Dismissed);
 
         var job = service.StartInstall(null, null);
-        await StandInPanel.Until(() => Task.FromResult(job.State != JobState.Running), 30, "téléchargement");
+        await StandInServers.Until(() => Task.FromResult(job.State != JobState.Running), 30, "téléchargement");
         Assert.True(job.Result == "downloaded", string.Join("\n", job.Read(0).Lines));
     }
 
