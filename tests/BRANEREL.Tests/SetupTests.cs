@@ -86,6 +86,27 @@ public sealed class SetupTests : IDisposable
     }
 
     [Fact]
+    public void Wizard_dry_run_goes_from_welcome_to_done_and_closes_with_0()
+    {
+        // Under Xvfb, xdotool clicks the wizard's main button (Suivant, Suivant, Installer, Fermer).
+        const string script = """
+            mono "$0" "$@" & pid=$!
+            w=$(xdotool search --sync --onlyvisible --name "BRANEREL GamePanel" | head -1)
+            for i in 1 2 3 4; do sleep 2; xdotool mousemove --window "$w" 506 470 click 1; done
+            wait $pid
+            """;
+        var info = new ProcessStartInfo("xvfb-run") { UseShellExecute = false };
+        info.Environment["MONO_REGISTRY_PATH"] = Path.Combine(_root, "registry");
+        foreach (var a in (string[])["-a", "sh", "-c", script, SetupExe(), "/DRYRUN", "/PAYLOAD=" + Payload(),
+                     "/DIR=" + Path.Combine(_root, "app"), "/DATA=" + Path.Combine(_root, "data"), "/PORT=" + InstallerTests.FreePort()])
+            info.ArgumentList.Add(a);
+        using var process = Process.Start(info)!;
+        Assert.True(process.WaitForExit(120_000), "L'assistant ne s'est pas fermé.");
+        Assert.Equal(0, process.ExitCode);
+        Assert.False(Directory.Exists(Path.Combine(_root, "app")));
+    }
+
+    [Fact]
     public void Wizard_saves_the_seven_page_screenshots()
     {
         var shots = Path.Combine(_root, "shots");
