@@ -17,7 +17,7 @@ public static class InstanceFiles
     private const string BackupFolder = ".branerel-sync";
 
     /// <summary>À partir d'1 Mo, sur le même disque que le maître, les fichiers sont liés plutôt que copiés.</summary>
-    private const long LinkMinBytes = 1024 * 1024;
+    internal const long LinkMinBytes = 1024 * 1024;
 
     /// <summary>Au-delà, l'ancien exemplaire d'un fichier remplacé n'est pas sauvegardé.</summary>
     private const long BackupMaxBytes = 8 * 1024 * 1024;
