@@ -25,12 +25,12 @@ public static class PortAllocator
     /// </summary>
     public static PortSet? Next(HashSet<int> inUse)
     {
+        var listening = ListeningPorts();
         for (var n = 0; n < Slots; n++)
         {
             var game = FirstGame + (n * Stride);
             var set = new PortSet(game, FirstQuery + (n * Stride), game + RconOffset);
-            var ports = Ports(set).ToList();
-            if (!ports.Any(inUse.Contains) && ArePortsFree(ports)) return set;
+            if (!Ports(set).Any(p => inUse.Contains(p) || listening.Contains(p))) return set;
         }
         return null;
     }
@@ -49,9 +49,15 @@ public static class PortAllocator
     /// <summary>Vrai quand aucun programme de cette machine n'écoute sur ces ports, en TCP comme en UDP.</summary>
     public static bool ArePortsFree(IEnumerable<int> ports)
     {
+        var listening = ListeningPorts();
+        return !ports.Any(listening.Contains);
+    }
+
+    /// <summary>Read once per call: listing the sockets is the costly part.</summary>
+    private static HashSet<int> ListeningPorts()
+    {
         var properties = IPGlobalProperties.GetIPGlobalProperties();
-        var busy = properties.GetActiveTcpListeners().Concat(properties.GetActiveUdpListeners())
+        return properties.GetActiveTcpListeners().Concat(properties.GetActiveUdpListeners())
             .Select(e => e.Port).ToHashSet();
-        return !ports.Any(busy.Contains);
     }
 }
