@@ -5,6 +5,8 @@ using BRANEREL.GamePanel.Auth;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 
+using static BRANEREL.Tests.HttpCalls;
+
 namespace BRANEREL.Tests;
 
 /// <summary>The panel as Program.cs builds it, with its data in a temporary folder.</summary>
@@ -52,22 +54,8 @@ public class PanelEndpointsTests
 {
     private const string FactoryPassword = PanelFactory.Password;
 
-    private static async Task<JsonElement> Json(HttpResponseMessage response, HttpStatusCode expected = HttpStatusCode.OK)
-    {
-        var text = await response.Content.ReadAsStringAsync();
-        Assert.True(expected == response.StatusCode, $"{response.RequestMessage?.RequestUri}: {(int)response.StatusCode} {text}");
-        return text.Length == 0 ? default : JsonDocument.Parse(text).RootElement.Clone();
-    }
-
-    private static async Task<JsonElement> Get(HttpClient c, string url, HttpStatusCode expected = HttpStatusCode.OK) =>
-        await Json(await c.GetAsync(url), expected);
-
-    private static async Task<JsonElement> Send(HttpClient c, string method, string url, object? body,
-        HttpStatusCode expected = HttpStatusCode.OK)
-    {
-        var request = new HttpRequestMessage(new HttpMethod(method), url) { Content = body is null ? null : JsonContent.Create(body) };
-        return await Json(await c.SendAsync(request), expected);
-    }
+    private static Task<JsonElement> Get(HttpClient c, string url, HttpStatusCode expected = HttpStatusCode.OK) =>
+        Send(c, "GET", url, null, expected);
 
     [Fact]
     public async Task FirstRunSetupSignInAndPasswordChange()

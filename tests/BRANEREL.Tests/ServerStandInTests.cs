@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Net;
-using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -126,14 +125,8 @@ public sealed class StandInServers : IAsyncLifetime
         try { Directory.Delete(Root, true); } catch (IOException) { }
     }
 
-    public async Task<JsonElement> Call(string method, string url, object? body = null, int expected = 200)
-    {
-        using var response = await Http.SendAsync(new HttpRequestMessage(new HttpMethod(method), url)
-            { Content = body is null ? null : JsonContent.Create(body) });
-        var text = await response.Content.ReadAsStringAsync();
-        Assert.True(expected == (int)response.StatusCode, $"{method} {url}: {(int)response.StatusCode} {text}");
-        return text.Length == 0 ? default : JsonDocument.Parse(text).RootElement.Clone();
-    }
+    public Task<JsonElement> Call(string method, string url, object? body = null, int expected = 200) =>
+        HttpCalls.Send(Http, method, url, body, (HttpStatusCode)expected);
 
     /// <summary>Waits for a job's end (90 s at most); it must have succeeded.</summary>
     public async Task<JsonElement> Job(string id)
@@ -144,15 +137,8 @@ public sealed class StandInServers : IAsyncLifetime
         return job;
     }
 
-    public static async Task Until(Func<Task<bool>> condition, int seconds, string what)
-    {
-        var end = DateTime.UtcNow.AddSeconds(seconds);
-        while (!await condition())
-        {
-            Assert.True(DateTime.UtcNow < end, "Délai dépassé : " + what);
-            await Task.Delay(500);
-        }
-    }
+    public static Task Until(Func<Task<bool>> condition, int seconds, string what) =>
+        HttpCalls.Until(condition, seconds, () => what);
 
     public Task Until(Func<JsonElement, bool> condition, string url, int seconds, string what) =>
         Until(async () => condition(await Call("GET", url)), seconds, what);

@@ -5,6 +5,8 @@ using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 
+using static BRANEREL.Tests.HttpCalls;
+
 namespace BRANEREL.Tests;
 
 /// <summary>
@@ -51,7 +53,7 @@ public sealed class StandInPanel : IAsyncLifetime
         }) { BaseAddress = new Uri($"https://localhost:{port}"), Timeout = TimeSpan.FromSeconds(30) };
         Client.DefaultRequestHeaders.Add("X-BRANEREL", "1");
         var token = Path.Combine(Root, "data", "setup-token.txt");
-        await StandInJobsTests.Until(async () =>
+        await Until(async () =>
         {
             try { return File.Exists(token) && (await Client.GetAsync("/api/health")).IsSuccessStatusCode; }
             catch (HttpRequestException) { return false; }
@@ -60,7 +62,7 @@ public sealed class StandInPanel : IAsyncLifetime
         var setup = await Client.PostAsJsonAsync("/api/setup",
             new { token = File.ReadAllText(token).Trim(), username = "admin", password = "motdepasse-solide" });
         Assert.Equal(HttpStatusCode.OK, setup.StatusCode);
-        await StandInJobsTests.Send(Client, "PUT", "/api/steam/dir", new { path = SteamCmd });
+        await Send(Client, "PUT", "/api/steam/dir", new { path = SteamCmd });
     }
 
     public string Output { get { lock (_output) return _output.ToString(); } }
@@ -91,26 +93,6 @@ public sealed class StandInPanel : IAsyncLifetime
 public class StandInJobsTests(StandInPanel panel) : IClassFixture<StandInPanel>
 {
     private HttpClient C => panel.Client;
-
-    internal static async Task Until(Func<Task<bool>> condition, int seconds, Func<string>? why = null)
-    {
-        var end = DateTime.UtcNow.AddSeconds(seconds);
-        while (!await condition())
-        {
-            Assert.True(DateTime.UtcNow < end, $"Délai de {seconds} s dépassé. {why?.Invoke()}");
-            await Task.Delay(250);
-        }
-    }
-
-    internal static async Task<JsonElement> Send(HttpClient c, string method, string url, object? body = null,
-        HttpStatusCode expected = HttpStatusCode.OK)
-    {
-        var request = new HttpRequestMessage(new HttpMethod(method), url) { Content = body is null ? null : JsonContent.Create(body) };
-        var response = await c.SendAsync(request);
-        var text = await response.Content.ReadAsStringAsync();
-        Assert.True(expected == response.StatusCode, $"{method} {url}: {(int)response.StatusCode} {text}");
-        return text.Length == 0 ? default : JsonDocument.Parse(text).RootElement.Clone();
-    }
 
     private Task<JsonElement> Get(string url) => Send(C, "GET", url);
 
