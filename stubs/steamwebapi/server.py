@@ -56,6 +56,8 @@ class Handler(BaseHTTPRequestHandler):
         self.send_response(status)
         self.send_header("Content-Type", content_type)
         self.send_header("Content-Length", str(len(body)))
+        # HTTP/1.0: the connection closes after this reply; say so, or the client reuses it.
+        self.send_header("Connection", "close")
         self.end_headers()
         self.wfile.write(body)
 
