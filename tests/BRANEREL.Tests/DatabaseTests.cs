@@ -43,6 +43,8 @@ public class DatabaseTests
         access.Replace(bob.Id, [first, second]);
         var schedules = new ScheduleStore(p.Db);
         var rule = schedules.Insert(first, "restart", [1], ["04:00"], [5], "", true);
+        // A rule with no message is kept with an empty one.
+        Assert.Equal("", schedules.Insert(second, "stop", [2], ["05:00"], [], null, true).Message);
         schedules.AddEvent(first, rule.Id, "run");
         var mods = new ModStore(p.Db);
         mods.Upsert(42, "Mod", "@mod", 1, "", 1);

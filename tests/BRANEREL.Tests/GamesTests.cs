@@ -1,6 +1,8 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Xml.Linq;
 using BRANEREL.GamePanel.Games;
+using BRANEREL.GamePanel.Instances;
 
 namespace BRANEREL.Tests;
 
@@ -27,5 +29,29 @@ public class GamesTests
 
         if (message is null) Assert.Null(problem);
         else Assert.Contains(message, problem);
+    }
+
+    [Fact]
+    public void Settings_reach_the_game_files_as_the_server_reads_them()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        var instance = new Instance(1, "Essai", "eco", dir, 3000, 3001, 3002, "secret-rcon", "Essai",
+            "", "admin-pass", 10, "", false, false, DateTime.UtcNow);
+        try
+        {
+            // Eco's console gets the instance's RCon secret, not the admin password.
+            GameCatalog.Get("eco").ApplyConfig(instance);
+            Assert.Contains("\"RconPassword\": \"secret-rcon\"", File.ReadAllText(Path.Combine(dir, @"Configs\Network.eco")));
+
+            // Farming Simulator's file is written in UTF-8 and says so.
+            var xml = Path.Combine(dir, "dedicatedServer.xml");
+            File.WriteAllText(xml, "<?xml version=\"1.0\" encoding=\"utf-8\"?><server><webserver port=\"1\"/></server>");
+            GameCatalog.Get("fs25").ApplyConfig(instance with { Game = "fs25" });
+            Assert.Equal("3001", XDocument.Load(xml).Root!.Element("webserver")!.Attribute("port")!.Value);
+        }
+        finally { Directory.Delete(dir, true); }
+
+        // ARK's map URL splits its options on '?': a password holding one is refused.
+        Assert.NotNull(GameCatalog.Get("asa").ValidateSettings("Essai", "a?b", "admin-pass", 10));
     }
 }

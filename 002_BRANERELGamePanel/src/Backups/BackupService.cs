@@ -227,7 +227,7 @@ public sealed partial class BackupService
 
         // The size checked is before compression, plus a 512 MiB margin. Example: 3 GiB of files
         // needs at least 3.5 GiB free.
-        var free = new DriveInfo(folder[..1]).AvailableFreeSpace;
+        var free = new DriveInfo(folder).AvailableFreeSpace;
         if (free < totalSize + SpaceMargin)
         {
             throw new IOException($"Espace disque insuffisant dans le dossier des sauvegardes : {BackupArchive.FormatBytes(totalSize)} à archiver, {BackupArchive.FormatBytes(free)} libres.");
@@ -615,7 +615,7 @@ public sealed partial class BackupService
             // previous part file with this id is discarded.
             if (offset == 0)
             {
-                var free = new DriveInfo(folder[..1]).AvailableFreeSpace;
+                var free = new DriveInfo(folder).AvailableFreeSpace;
                 if (free < total + SpaceMargin)
                 {
                     return Failure(StatusCodes.Status400BadRequest, $"Espace disque insuffisant : {BackupArchive.FormatBytes(total)} à recevoir, {BackupArchive.FormatBytes(free)} libres.");
@@ -700,7 +700,7 @@ public sealed partial class BackupService
     // -------- Utilitaires --------
 
     /// <summary>Exécute l'opération <paramref name="work"/> pendant que l'instance est arrêtée
-    /// puis, quelle que soit l'issue, relâche l'instance et redémarre le serveur s'il tournait ;
+    /// puis, quelle que soit l'issue, redémarre le serveur s'il tournait et relâche l'instance ;
     /// l'erreur éventuelle de l'opération est relancée à la fin.</summary>
     private async Task RunWhileStoppedAsync(Instance instance, int warnSeconds, Job job,
         CancellationToken ct, Func<Task> work)
@@ -727,21 +727,25 @@ public sealed partial class BackupService
             // reports where the operation actually failed.
             failure = System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex);
         }
+
+        try
+        {
+            if (wasRunning)
+            {
+                job.Log("Redémarrage du serveur…");
+                // The instance is read again because a restore may have just rewritten its hostname,
+                // passwords or slot count; the snapshot is only a fallback if the instance is gone.
+                var (started, detail) = _supervisor.Start(_instances.Get(instance.Id) ?? instance, lockHeld: true);
+                job.Log(started ? "Serveur redémarré." : "Redémarrage impossible : " + detail);
+            }
+        }
         finally
         {
-            // The lock is released in finally, before the restart below, so a failed operation
-            // never leaves the instance locked. The restart still runs after a failure, and the
-            // captured error is rethrown only once it is done.
+            // The lock is released in finally, after the restart, so the next operation on this
+            // instance sees the restarted server, and a failed operation never leaves the instance
+            // locked. The restart still runs after a failure, and the captured error is rethrown
+            // only once it is done.
             _locks.Release(instance.Id);
-        }
-
-        if (wasRunning)
-        {
-            job.Log("Redémarrage du serveur…");
-            // The instance is read again because a restore may have just rewritten its hostname,
-            // passwords or slot count; the snapshot is only a fallback if the instance is gone.
-            var (started, detail) = _supervisor.Start(_instances.Get(instance.Id) ?? instance);
-            job.Log(started ? "Serveur redémarré." : "Redémarrage impossible : " + detail);
         }
 
         failure?.Throw();

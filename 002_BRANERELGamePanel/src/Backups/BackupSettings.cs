@@ -52,9 +52,9 @@ public sealed class BackupSettings(
         // L'espace du disque où se trouve le dossier. Si on ne peut pas le lire,
         // on le dit sans ennuyer.
         try {
-            // Only the first character of the path is passed to DriveInfo. If that is not a valid
-            // drive name, it throws and both sizes stay null.
-            var drive = new DriveInfo(folder[..1]);
+            // DriveInfo takes the folder itself: its drive on Windows, its file system elsewhere.
+            // If that can't be read, it throws and both sizes stay null.
+            var drive = new DriveInfo(folder);
 
             free = drive.AvailableFreeSpace;
             total = drive.TotalSize;

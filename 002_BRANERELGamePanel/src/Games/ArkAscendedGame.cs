@@ -61,12 +61,15 @@ public sealed class ArkAscendedGame : ConfiguredGame
 
     /// <summary>
     /// An empty admin password is accepted; only lengths 1 to 3 are rejected. For example, "abc"
-    /// fails while "" passes.
+    /// fails while "" passes. Neither password may hold '?', which separates the options of the
+    /// map URL in Arguments.
     /// </summary>
     public override string? ValidateSettings(string hostname, string joinPassword, string adminPassword, int slots)
         => adminPassword.Length is > 0 and < 4
             ? "Le mot de passe administrateur doit faire au moins 4 caractères."
-            : null;
+            : (joinPassword + adminPassword).Contains('?')
+                ? "Les mots de passe ne peuvent pas contenir de « ? »."
+                : null;
 
     public override IEnumerable<string> Arguments(Instance i, IReadOnlyList<ModLaunch> mods)
     {
@@ -120,7 +123,7 @@ public sealed class ArkAscendedGame : ConfiguredGame
             "Réglages du serveur et de la partie (taux, difficulté…). Le fichier est créé au premier démarrage.",
             Path: @"ShooterGame\Saved\Config\WindowsServer\GameUserSettings.ini"),
         new EditableFileDef("Game.ini", "instance.config",
-            "Réglages avancés (taux d''expérience, dinos…). Le fichier est créé au premier démarrage.",
+            "Réglages avancés (taux d'expérience, dinos…). Le fichier est créé au premier démarrage.",
             Path: @"ShooterGame\Saved\Config\WindowsServer\Game.ini")
     };
 

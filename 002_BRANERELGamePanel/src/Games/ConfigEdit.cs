@@ -222,10 +222,11 @@ public static class ConfigEdit
         if (line >= 0) lines[line] = rebuilt;
         else
         {
-            // Without an existing line, the header is added only if absent, and the line is
-            // appended at the end of the file.
-            if (!lines.Any(l => l.Trim() == "[" + section + "]")) lines.Add("[" + section + "]");
-            lines.Add(rebuilt);
+            // Without an existing line, the line goes just under the section header; a missing
+            // header is appended at the end of the file, with the line under it.
+            var header = lines.FindIndex(l => l.Trim() == "[" + section + "]");
+            if (header >= 0) lines.Insert(header + 1, rebuilt);
+            else { lines.Add("[" + section + "]"); lines.Add(rebuilt); }
         }
         // The output is always CRLF, and only a final empty line is dropped.
         return string.Join("\r\n", lines.Where((l, i) => i < lines.Count - 1 || l.Length > 0)) + "\r\n";

@@ -228,7 +228,8 @@ public abstract class ConfiguredGame : GameDefinition
         }
         try
         {
-            await process.WaitForExitAsync(new CancellationTokenSource(grace).Token);
+            using var graceTimer = new CancellationTokenSource(grace);
+            await process.WaitForExitAsync(graceTimer.Token);
             return true;
         }
         catch (OperationCanceledException)

@@ -77,7 +77,7 @@ public sealed class EcoGame : ConfiguredGame
         ["GameServerPort"] = i.GamePort,
         ["WebServerPort"] = i.QueryPort,
         ["RconServerPort"] = i.RconPort,
-        ["RconPassword"] = i.AdminPassword,
+        ["RconPassword"] = i.RconPassword,
         ["SteamServerPort"] = i.GamePort + 3,
         ["UPnPEnabled"] = false,
     };
@@ -95,12 +95,12 @@ public sealed class EcoGame : ConfiguredGame
     [
         new("Network.eco", "instance.config",
             "Réseau et nom du serveur. Le nom, le mot de passe, les ports et le " +
-                "mot de passe RCon sont remis à leur valeur du panneau à l''enregistrement.",
+                "mot de passe RCon sont remis à leur valeur du panneau à l'enregistrement.",
             null, NetworkFile),
         new("Difficulty.eco", "instance.config",
             "Difficulté du monde.", null, @"Configs\Difficulty.eco"),
         new("Users.eco", "instance.control",
-            "Administrateurs, liste blanche et bannis (format JSON d''origine du jeu).",
+            "Administrateurs, liste blanche et bannis (format JSON d'origine du jeu).",
             null, @"Configs\Users.eco"),
     ];
 

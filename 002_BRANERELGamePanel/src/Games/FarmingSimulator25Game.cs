@@ -117,11 +117,14 @@ public sealed class FarmingSimulator25Game : ConfiguredGame
             admin.SetElementValue("username", "admin");
             admin.SetElementValue("passphrase", instance.AdminPassword);
         }
-        using var writer = new StringWriter();
-        document.Save(writer);
+        // Saved through a UTF-8 stream, so the declaration names the UTF-8 that WriteAtomic writes.
+        using var stream = new MemoryStream();
+        using (var writer = System.Xml.XmlWriter.Create(stream,
+                   new System.Xml.XmlWriterSettings { Encoding = new System.Text.UTF8Encoding(false), Indent = true }))
+            document.Save(writer);
         // The file is saved only after every change above. Each early return therefore leaves it
         // untouched.
-        ConfigEdit.WriteAtomic(file, writer.ToString());
+        ConfigEdit.WriteAtomic(file, System.Text.Encoding.UTF8.GetString(stream.ToArray()));
     }
 
     /// <summary>Le fichier de configuration édité depuis l'interface web.</summary>

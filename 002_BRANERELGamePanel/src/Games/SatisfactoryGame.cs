@@ -184,7 +184,8 @@ public sealed class SatisfactoryGame : GameDefinition
         try
         {
             // Cancellation here means the process was still running when grace ran out.
-            await process.WaitForExitAsync(new CancellationTokenSource(grace).Token);
+            using var graceTimer = new CancellationTokenSource(grace);
+            await process.WaitForExitAsync(graceTimer.Token);
             return true;
         }
         catch (OperationCanceledException)

@@ -63,10 +63,10 @@ public sealed class SquadGame : ConfiguredGame
     public override IReadOnlyList<EditableFileDef> EditableFiles =>
     [
         new("Server.cfg", "instance.config",
-            "Réglages du serveur (visibilité, rotation, files d''attente…). Le nom et le nombre de places sont remis à leur valeur du panneau à l''enregistrement.",
+            "Réglages du serveur (visibilité, rotation, files d'attente…). Le nom et le nombre de places sont remis à leur valeur du panneau à l'enregistrement.",
             null, @"SquadGame\ServerConfig\Server.cfg"),
         new("Admins.cfg", "instance.control",
-            "Groupes d''administrateurs et identifiants Steam64 (« Admin=<Steam64>:<groupe> »).",
+            "Groupes d'administrateurs et identifiants Steam64 (« Admin=<Steam64>:<groupe> »).",
             null, @"SquadGame\ServerConfig\Admins.cfg"),
         new("Bans.cfg", "instance.control",
             "Joueurs bannis (une ligne par joueur).",

@@ -60,7 +60,7 @@ public sealed class BattlEyeClient : IDisposable
         payload.AddRange(Encoding.UTF8.GetBytes(command));
         await _udp.SendAsync(Build(payload.ToArray()));
 
-        var parts = new SortedDictionary<int, string>();
+        var parts = new SortedDictionary<int, byte[]>();
         var total = 1;
         using var cts = new CancellationTokenSource(timeout);
         try
@@ -98,7 +98,7 @@ public sealed class BattlEyeClient : IDisposable
                 {
                     // multi-paquet : [3] total, [4] index, payload
                     total = response[3];
-                    parts[response[4]] = Encoding.UTF8.GetString(response, 5, response.Length - 5);
+                    parts[response[4]] = response[5..];
                     if (parts.Count < total)
                     {
                         continue;
@@ -117,8 +117,9 @@ public sealed class BattlEyeClient : IDisposable
             // délai écoulé, on retourne ce qui a été reçu
         }
 
-        // On timeout, returns whatever parts arrived, or an empty string.
-        return string.Concat(parts.Values);
+        // On timeout, returns whatever parts arrived, or an empty string. The parts are joined
+        // before decoding, so a character split between two packets stays whole.
+        return Encoding.UTF8.GetString(parts.Values.SelectMany(p => p).ToArray());
     }
 
     /// <summary>Message global à tous les joueurs.</summary>

@@ -295,7 +295,7 @@ public sealed partial class GameServerService
         if (game.UsesMaps)
         {
             // Sans maître à disposition, les cartes connues du jeu servent de liste.
-            var available = (!IsInstalled(game) && newMasterDir is null) || needsMasterDownload ? game.KnownMaps : Maps(game);
+            var available = (!IsInstalled(game) && newMasterDir is null) || needsMasterDownload ? game.KnownMaps : game.Maps(newMasterDir ?? MasterDir(game));
             if (ResolveMap(game, available, request.Map) is not { } chosenMap)
                 return (null, game.AllowCustomMap
                     ? "Carte invalide : choisis-en une dans la liste, ou tape le nom exact du dossier de la mission (lettres, chiffres, point, tiret)."
@@ -499,7 +499,10 @@ public sealed partial class GameServerService
 
         if (!NamePattern().IsMatch(name))
             return Fail("Nom invalide : 2 à 40 caractères (lettres, chiffres, espace, - et _).");
-        if (_instances.List().Any(i => i.Id != current.Id && i.Name.Equals(name, StringComparison.OrdinalIgnoreCase)))
+        // Pending creations count too: their name is taken as soon as they are accepted.
+        bool nameTaken;
+        lock (_gate) nameTaken = _instances.List().Concat(_pending).Any(i => i.Id != current.Id && i.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
+        if (nameTaken)
             return Fail("Une instance porte déjà ce nom.");
         if (slots is < 1 || slots > slotsLimit)
             return Fail($"Le nombre de places doit être compris entre 1 et {slotsLimit}.");

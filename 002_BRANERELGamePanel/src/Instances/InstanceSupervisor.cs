@@ -74,16 +74,17 @@ public sealed class InstanceSupervisor : BackgroundService
 
     #region gestion des process
 
-    /// <summary>Démarre le serveur. Renvoie (ok, raison) — raison est null si le démarrage a réussi.</summary>
-    public (bool Ok, string? Reason) Start(Instance instance)
+    /// <summary>Démarre le serveur. Renvoie (ok, raison) — raison est null si le démarrage a réussi.
+    /// <paramref name="lockHeld"/> : l'appelant tient l'instance (sauvegarde, restauration) et la redémarre.</summary>
+    public (bool Ok, string? Reason) Start(Instance instance, bool lockHeld = false)
     {
         var license = _license.Current;
         // Les premières instances sont les plus anciennes : ce sont elles qui restent actives.
         if (!_store.List().OrderBy(i => i.Id).Take(license.MaxInstances).Any(i => i.Id == instance.Id))
             return (false, $"Ta licence {license.Edition} autorise {license.MaxInstances} instance(s) : celle-ci dépasse la limite. Passe à une licence supérieure ou supprime une instance.");
 
-        // Pas de démarrage pendant une sauvegarde ou une restauration.
-        if (_locks.Reason(instance.Id) is { } busy)
+        // Pas de démarrage pendant une sauvegarde ou une restauration, sauf par l'opération elle-même.
+        if (!lockHeld && _locks.Reason(instance.Id) is { } busy)
             return (false, $"Opération en cours sur cette instance ({busy}) : réessaie à la fin.");
 
         // Les mods ne concernent que les jeux qui les prennent en charge ; le contrôle de conflits
@@ -367,7 +368,11 @@ public sealed class InstanceSupervisor : BackgroundService
                 // Recheck after the delay: a stop request, a manual start or Forget during the ten
                 // seconds cancels the relaunch. Start also refuses if a process is already alive.
                 lock (_gate) relaunch = _runs.TryGetValue(id, out var r) && r.State == "crashed" && !r.StopRequested;
-                if (relaunch && _store.Get(id) is { } target) Start(target);
+                if (relaunch && _store.Get(id) is { } target && Start(target) is (false, var reason))
+                {
+                    lock (_gate) if (_runs.TryGetValue(id, out var failed)) failed.Note = failed.Note?.Replace("Relance automatique…", "Relance automatique impossible : " + reason);
+                    _logger.LogWarning("Instance {Name} : relance automatique impossible : {Reason}", target.Name, reason);
+                }
             });
         }
     }

@@ -38,7 +38,7 @@ public sealed class ScheduleStore(Database db)
             VALUES ($i, $action, $days, $times, $warn, $msg, $en, $at);
             """, ("$i", instanceId), ("$action", action), ("$days", JsonSerializer.Serialize(days)),
             ("$times", JsonSerializer.Serialize(times)), ("$warn", JsonSerializer.Serialize(warn)),
-            ("$msg", message), ("$en", enabled ? 1 : 0), ("$at", DateTime.UtcNow.ToString("O")));
+            ("$msg", message ?? ""), ("$en", enabled ? 1 : 0), ("$at", DateTime.UtcNow.ToString("O")));
         // last_insert_rowid is read on the same connection that did the insert, because the value
         // is per connection.
         return Get(Convert.ToInt64(c.Scalar("SELECT last_insert_rowid();")))!;
@@ -53,7 +53,7 @@ public sealed class ScheduleStore(Database db)
                                  message = $msg, enabled = $en WHERE id = $id;
             """, ("$id", id), ("$action", action), ("$days", JsonSerializer.Serialize(days)),
             ("$times", JsonSerializer.Serialize(times)), ("$warn", JsonSerializer.Serialize(warn)),
-            ("$msg", message), ("$en", enabled ? 1 : 0));
+            ("$msg", message ?? ""), ("$en", enabled ? 1 : 0));
     }
 
     public void Delete(long id)

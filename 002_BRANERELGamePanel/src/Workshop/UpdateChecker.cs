@@ -191,9 +191,13 @@ public sealed class WorkshopUpdater : BackgroundService
                 var latest = LastCheck?.LatestBuild ?? "";
                 var stopped = await Task.WhenAll(running.Select(i =>
                     AnnounceThenStopAsync(i, options.ServerNotice, "", latest, options, log, ct)));
-                // The install never starts unless every running instance has stopped.
+                // The install never starts unless every running instance has stopped; those that did
+                // stop are started again.
                 if (!stopped.All(ok => ok))
+                {
+                    foreach (var i in running) _supervisor.Start(i);
                     return "Une instance n'a pas pu être arrêtée : mise à jour annulée.";
+                }
             }
 
             var (job, error) = _gameServers.StartMasterInstall(GameCatalog.Dayz, null);
