@@ -66,7 +66,7 @@ public sealed class UpdateClient
             }
             return Parse(buffer.ToArray());
         }
-        catch (Exception e) when ((e is HttpRequestException or TaskCanceledException or OperationCanceledException) && !ct.IsCancellationRequested)
+        catch (Exception e) when ((e is HttpRequestException or IOException or TaskCanceledException or OperationCanceledException) && !ct.IsCancellationRequested)
         {
             // Only reached when the caller's token is not cancelled, so the 20-second limit or a
             // network error becomes a failure result, while a cancellation by the caller
@@ -189,6 +189,11 @@ public sealed class UpdateClient
         catch (HttpRequestException)
         {
             throw new UpdateException("Téléchargement impossible : le serveur de mises à jour est injoignable.");
+        }
+        catch (IOException e)
+        {
+            // A connection cut or reset while the body is read, or a failed write of the .part file.
+            throw new UpdateException("Téléchargement interrompu : " + e.Message);
         }
         finally
         {

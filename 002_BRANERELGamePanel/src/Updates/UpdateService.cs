@@ -463,6 +463,7 @@ public sealed class UpdateService
 			// When the launch fails, pending.json is removed, so the next startup does not record
 			// a second failure for the same attempt.
 			AddHistory(new UpdateHistoryEntry(DateTimeOffset.UtcNow, options.CurrentVersion, manifest.Version, "failed", "Installateur impossible à lancer : " + ex.Message));
+			store.Set(BlockedKey, manifest.Version);
 			TryDelete(Path.Combine(UpdatesDir, "pending.json"));
 		}
 	}
@@ -502,6 +503,7 @@ public sealed class UpdateService
 					File.Delete(pending);
 					AddHistory(new UpdateHistoryEntry(DateTimeOffset.UtcNow, last!.From, last.To, "failed",
 						"L'installation n'a pas abouti (aucun résultat enregistré)."));
+					store.Set(BlockedKey, last.To);
 				}
 				else if (!had)
 				{
