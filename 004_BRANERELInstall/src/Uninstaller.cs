@@ -66,7 +66,12 @@ public sealed class Uninstaller
             return;
         }
 
-        Directory.Delete(dir, recursive: true);
+        try { Directory.Delete(dir, recursive: true); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            _log("Dossier de données non supprimé en entier : " + dataDir);
+            return;
+        }
         _log("Données supprimées : " + dataDir);
     }
 

@@ -121,6 +121,36 @@ public sealed class InstallerTests : IDisposable
     }
 
     [Fact]
+    public void Uninstaller_goes_on_when_the_data_folder_cannot_be_emptied()
+    {
+        var locked = Path.Combine(Data, "backups");
+        Directory.CreateDirectory(Dir);
+        Directory.CreateDirectory(locked);
+        File.WriteAllText(Path.Combine(Dir, "BRANEREL_GamePanel.exe"), "");
+        File.WriteAllText(Path.Combine(Data, "panel.db"), "");
+        File.WriteAllText(Path.Combine(locked, "a.zip"), "");
+        // A read-only folder (555); root ignores that, so there the immutable flag stands in for it.
+        File.SetUnixFileMode(locked, (UnixFileMode)0b101_101_101);
+        var root = Environment.UserName == "root";
+        using var chattr = root ? System.Diagnostics.Process.Start("chattr", ["+i", locked])! : null;
+        chattr?.WaitForExit();
+        // A file system without that flag leaves nothing here to hold the folder.
+        if (chattr is { ExitCode: not 0 }) return;
+        try
+        {
+            var log = new List<string>();
+            Assert.True(new Uninstaller(new DryRunHostOps(), log.Add).Run(new ExistingInstall(Dir, Data, null, 9443, null), removeData: true));
+            Assert.Contains("Dossier de données non supprimé en entier : " + Data, log);
+            Assert.False(Directory.Exists(Dir));
+        }
+        finally
+        {
+            if (root) System.Diagnostics.Process.Start("chattr", ["-i", locked])!.WaitForExit();
+            File.SetUnixFileMode(locked, (UnixFileMode)0b111_101_101);
+        }
+    }
+
+    [Fact]
     public void Uninstaller_without_an_install_does_nothing()
     {
         var log = new List<string>();
