@@ -176,10 +176,10 @@ internal sealed class SetupForm : Form
         bool live = _existing != null; // mise à jour : dossiers d'installation et de données figés
         var previous = _existing?.ToOptions();
         var (installBox, _) = AddFolder(page, "Où installer le logiciel", live ? "Mise à jour : le dossier d'installation ne peut pas changer ici." : "Les fichiers du programme.", 0,
-            _cli.Dir ?? previous?.InstallDir ?? InstallConstants.DefaultInstallDir, locked: live);
+            previous?.InstallDir ?? _cli.Dir ?? InstallConstants.DefaultInstallDir, locked: live);
         _installDir = installBox;
         (_dataDir, _) = AddFolder(page, "Où ranger les données du panneau", live ? "Mise à jour : tes données restent où elles sont." : "Comptes, licence, base de données, certificat. À sauvegarder.", 78,
-            _cli.Data ?? previous?.DataDir ?? InstallConstants.DefaultDataDir, locked: live);
+            previous?.DataDir ?? _cli.Data ?? InstallConstants.DefaultDataDir, locked: live);
         (_serversRoot, _) = AddFolder(page, "Où créer les serveurs de jeu (facultatif)", "Dossier proposé pour tes instances. Vide = choix automatique (modifiable dans le panneau).", 156,
             _cli.Servers ?? previous?.ServersRoot ?? "", placeholder: "Choix automatique (modifiable plus tard)");
         page.Controls.Add(Text_("Port du panneau (HTTPS)", 0, 234, 300, 20, bold: true));
@@ -382,6 +382,7 @@ internal sealed class SetupForm : Form
                 _doneText.Text = _result?.PanelReachable == false
                     ? $"Le logiciel est installé mais le panneau ne répond pas encore sur {url}. Patiente un instant et réessaie ; sinon, vérifie le service « BRANEREL GamePanel » dans les services Windows."
                     : $"Le panneau est à jour : {url}\r\n\r\nConnecte-toi avec ton compte habituel.";
+                _token.Visible = _copy.Visible = false;
                 _open.Top = 170;
             }
         }
