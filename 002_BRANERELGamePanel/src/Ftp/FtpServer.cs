@@ -132,6 +132,7 @@ public sealed class FtpServer : IHostedService, IDisposable
     private string? _error;
     private string _firewall = "off";
     private long _nextSessionId;
+    private int _connections;
 
     // La licence est lue à chaque connexion (sessions), mais le serveur ne démarre ou ne s'arrête
     // que sur ApplyAsync (changement d'option, reprise). Sans ce suivi, obtenir la licence FTP
@@ -247,8 +248,11 @@ public sealed class FtpServer : IHostedService, IDisposable
             catch (SocketException ex)
             {
                 // Stop releases the socket of a listener that could not start. _listener stays
-                // null, so Status reports the server as not running and shows the error.
+                // null, so Status reports the server as not running and shows the error, and the
+                // firewall ports opened by an earlier start are closed.
                 listener.Stop();
+                _firewall = "off";
+                await _firewallService.CloseFtpAsync();
                 _error = ex.SocketErrorCode == SocketError.AddressAlreadyInUse
                     ? $"Le port {_config.Port} est déjà utilisé par un autre programme."
                     : $"Impossible d'écouter sur le port {_config.Port} : {ex.Message}";
@@ -405,14 +409,15 @@ public sealed class FtpServer : IHostedService, IDisposable
         // includes this connection. With a limit of 8, the eighth connection from an address is
         // accepted and the ninth gets 421.
         var forIp = _perIp.AddOrUpdate(ip, 1, (_, n) => n + 1);
+        var total = Interlocked.Increment(ref _connections);
 
         FtpSession? session = null;
         try
         {
-            // The session count is read before this session is added, so at most 40 sessions pass
-            // this check at once. A rejected connection still goes through the finally block,
-            // which lowers the per-address counter again.
-            if (_sessions.Count >= MaxConnections || forIp > MaxConnectionsPerIp)
+            // The connection count is raised before this check like the per-address one, so at most
+            // 40 sessions pass it at once. A rejected connection still goes through the finally
+            // block, which lowers both counters again.
+            if (total > MaxConnections || forIp > MaxConnectionsPerIp)
             {
                 await client.GetStream().WriteAsync(
                     "421 Trop de connexions, réessaie plus tard.\r\n"u8.ToArray(), serverStop);
@@ -436,7 +441,9 @@ public sealed class FtpServer : IHostedService, IDisposable
             _sessions.TryRemove(sessionId, out _);
             // The counter is taken back down by one, and the entry is removed once it reaches
             // zero, so addresses that have disconnected do not stay in the dictionary.
-            if (_perIp.AddOrUpdate(ip, 0, (_, n) => n - 1) <= 0) _perIp.TryRemove(ip, out _);
+            // Only an entry still at zero is removed, so a connection opened meanwhile keeps its count.
+            if (_perIp.AddOrUpdate(ip, 0, (_, n) => n - 1) <= 0) _perIp.TryRemove(KeyValuePair.Create(ip, 0));
+            Interlocked.Decrement(ref _connections);
             client.Dispose();
 
             // Sweep opportuniste : sans ça, chaque IP de passage ou inconnue des comptes laisserait une entrée pour toujours.
@@ -522,7 +529,7 @@ public sealed class FtpServer : IHostedService, IDisposable
         // offset: start 37 tries 50037…50099, then 50000…50036. If PasvEnd is below PasvStart,
         // size is zero or less, the loop does not run and null is returned.
         var size = _config.PasvEnd - _config.PasvStart + 1;
-        var start = Random.Shared.Next(size);
+        var start = size > 0 ? Random.Shared.Next(size) : 0;
         for (var i = 0; i < size; i++)
         {
             var port = _config.PasvStart + (start + i) % size;
