@@ -208,7 +208,8 @@ public sealed partial class DayzGame : GameDefinition
         await rcon.ShutdownAsync();
         try
         {
-            await process.WaitForExitAsync(new CancellationTokenSource(grace).Token);
+            using var graceTimer = new CancellationTokenSource(grace);
+            await process.WaitForExitAsync(graceTimer.Token);
             return true;
         }
         catch (OperationCanceledException)

@@ -190,7 +190,8 @@ public sealed class InstanceSupervisor : BackgroundService
         {
             process.Kill(entireProcessTree: true);
             // Waits at most 15 s. A timeout is swallowed and the method still returns true.
-            await process.WaitForExitAsync(new CancellationTokenSource(TimeSpan.FromSeconds(15)).Token);
+            using var killTimer = new CancellationTokenSource(TimeSpan.FromSeconds(15));
+            await process.WaitForExitAsync(killTimer.Token);
         }
         catch (Exception ex) when (ex is InvalidOperationException or OperationCanceledException or System.ComponentModel.Win32Exception) { }
         return true;
