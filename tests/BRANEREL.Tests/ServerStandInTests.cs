@@ -258,6 +258,14 @@ public class ServerStandInTests(StandInServers panel) : IClassFixture<StandInSer
         Assert.Equal(1559212036, check.GetProperty("modUpdates")[0].GetProperty("id").GetInt64());
         await panel.Job((await panel.Call("POST", "/api/workshop/update", new { })).GetProperty("jobId").GetString()!);
         Assert.Equal(1735689600L, panel.Scalar("SELECT installed_updated FROM mods WHERE id = 1559212036"));
+
+        // A server update refused for an untested Steam account gives the stopped server back.
+        await panel.Call("PUT", "/api/steam/account", new { username = "guarded", password = "guard-pass-2" });
+        var refused = (await panel.Call("POST", "/api/workshop/update", new { server = true })).GetProperty("jobId").GetString();
+        await panel.Until(j => j.GetProperty("state").GetString() == "failed", $"/api/jobs/{refused}", 60, "mise à jour refusée");
+        Assert.Equal("running", (await panel.Call("GET", I)).GetProperty("status").GetProperty("state").GetString());
+        await panel.Call("PUT", "/api/steam/account", new { username = "panel-test", password = "panel-pass-1" });
+        await panel.Job((await panel.Call("POST", "/api/steam/account/test", new { })).GetProperty("jobId").GetString()!);
     }
 
     [Fact]

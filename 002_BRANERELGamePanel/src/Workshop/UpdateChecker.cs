@@ -201,7 +201,12 @@ public sealed class WorkshopUpdater : BackgroundService
             }
 
             var (job, error) = _gameServers.StartMasterInstall(GameCatalog.Dayz, null);
-            if (job is null) return error;
+            if (job is null)
+            {
+                // Install refusée : les instances arrêtées repartent, comme après un échec.
+                foreach (var i in running) _supervisor.Start(i);
+                return error;
+            }
             await WaitAsync(job, log, ct);
             if (job.State != JobState.Succeeded)
             {
