@@ -390,7 +390,7 @@ public sealed partial class GameServerService
                     // creation frees its name, folder and ports.
                     lock (_gate) _pending.Remove(draft);
                 }
-            });
+            }, maxDuration: TimeSpan.FromHours(4)); // le serveur maître peut se télécharger dans ce travail
             return (job, null);
         }
     }

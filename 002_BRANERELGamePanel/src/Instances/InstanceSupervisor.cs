@@ -172,7 +172,12 @@ public sealed class InstanceSupervisor : BackgroundService
         {
             var run = GetRun(id);
             process = run.Process;
-            if (process is null || process.HasExited) return false;
+            if (process is null || process.HasExited)
+            {
+                // Un serveur planté en attente de relance automatique : l'arrêt annule la relance.
+                if (run.State == "crashed") run.StopRequested = true;
+                return false;
+            }
             // Set under the lock before any kill, so OnExited counts this exit as requested and
             // not as a crash.
             run.StopRequested = true;
