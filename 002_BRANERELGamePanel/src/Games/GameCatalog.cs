@@ -1,6 +1,6 @@
 namespace BRANEREL.GamePanel.Games;
 
-/// <summary>Per-game knowledge: ports, query/RCON protocol, config files, mods. (PRD §6.2.)</summary>
+/// <summary>Per-game knowledge: ports, query/RCON protocol, config files, mods.</summary>
 public static class GameCatalog
 {
     public static readonly DayzGame Dayz = new();
