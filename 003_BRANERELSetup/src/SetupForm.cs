@@ -138,7 +138,7 @@ internal sealed class SetupForm : Form
         return page;
     }
 
-    private static Label Text_(string text, int x, int y, int width, int height, bool muted = false, bool bold = false)
+    private static Label NewLabel(string text, int x, int y, int width, int height, bool muted = false, bool bold = false)
     {
         var l = new Label { Text = text, Left = x, Top = y, Width = width, Height = height, AutoSize = false };
         if (muted) l.ForeColor = Muted;
@@ -149,8 +149,8 @@ internal sealed class SetupForm : Form
     private void BuildWelcome()
     {
         var page = NewPage(Step.Welcome);
-        page.Controls.Add(Text_($"Bienvenue dans l'installation de BRANEREL GamePanel {InstallConstants.Version}.", 0, 4, 640, 26, bold: true));
-        page.Controls.Add(Text_("BRANEREL GamePanel est un panneau web pour créer, démarrer et surveiller tes serveurs de jeu (DayZ pour commencer), gérer les mods du Workshop et les comptes de tes utilisateurs.\r\n\r\nCet assistant installe le logiciel comme un service Windows : il démarre avec l'ordinateur et se relance tout seul en cas de problème. Tu l'utiliseras ensuite depuis ton navigateur.", 0, 36, 640, 110));
+        page.Controls.Add(NewLabel($"Bienvenue dans l'installation de BRANEREL GamePanel {InstallConstants.Version}.", 0, 4, 640, 26, bold: true));
+        page.Controls.Add(NewLabel("BRANEREL GamePanel est un panneau web pour créer, démarrer et surveiller tes serveurs de jeu (DayZ pour commencer), gérer les mods du Workshop et les comptes de tes utilisateurs.\r\n\r\nCet assistant installe le logiciel comme un service Windows : il démarre avec l'ordinateur et se relance tout seul en cas de problème. Tu l'utiliseras ensuite depuis ton navigateur.", 0, 36, 640, 110));
         // The update notice and the uninstall link exist only when an install was detected; on a
         // fresh install the page shows neither.
         if (_existing != null)
@@ -165,7 +165,7 @@ internal sealed class SetupForm : Form
             uninstall.Click += (_, _) => LaunchUninstall();
             page.Controls.Add(uninstall);
         }
-        page.Controls.Add(Text_("Clique sur « Suivant » pour continuer.", 0, 420, 640, 22, muted: true));
+        page.Controls.Add(NewLabel("Clique sur « Suivant » pour continuer.", 0, 420, 640, 22, muted: true));
     }
 
     private void BuildLocations()
@@ -173,21 +173,20 @@ internal sealed class SetupForm : Form
         var page = NewPage(Step.Locations);
         // On update the install and data folders are read-only and their Browse buttons disabled,
         // so an update always reuses the existing locations.
-        bool live = _existing != null; // mise à jour : dossiers d'installation et de données figés
+        bool update = _existing != null; // mise à jour : dossiers d'installation et de données figés
         var previous = _existing?.ToOptions();
-        var (installBox, _) = AddFolder(page, "Où installer le logiciel", live ? "Mise à jour : le dossier d'installation ne peut pas changer ici." : "Les fichiers du programme.", 0,
-            previous?.InstallDir ?? _cli.Dir ?? InstallConstants.DefaultInstallDir, locked: live);
-        _installDir = installBox;
-        (_dataDir, _) = AddFolder(page, "Où ranger les données du panneau", live ? "Mise à jour : tes données restent où elles sont." : "Comptes, licence, base de données, certificat. À sauvegarder.", 78,
-            previous?.DataDir ?? _cli.Data ?? InstallConstants.DefaultDataDir, locked: live);
+        (_installDir, _) = AddFolder(page, "Où installer le logiciel", update ? "Mise à jour : le dossier d'installation ne peut pas changer ici." : "Les fichiers du programme.", 0,
+            previous?.InstallDir ?? _cli.Dir ?? InstallConstants.DefaultInstallDir, locked: update);
+        (_dataDir, _) = AddFolder(page, "Où ranger les données du panneau", update ? "Mise à jour : tes données restent où elles sont." : "Comptes, licence, base de données, certificat. À sauvegarder.", 78,
+            previous?.DataDir ?? _cli.Data ?? InstallConstants.DefaultDataDir, locked: update);
         (_serversRoot, _) = AddFolder(page, "Où créer les serveurs de jeu (facultatif)", "Dossier proposé pour tes instances. Vide = choix automatique (modifiable dans le panneau).", 156,
             _cli.Servers ?? previous?.ServersRoot ?? "", placeholder: "Choix automatique (modifiable plus tard)");
-        page.Controls.Add(Text_("Port du panneau (HTTPS)", 0, 234, 300, 20, bold: true));
+        page.Controls.Add(NewLabel("Port du panneau (HTTPS)", 0, 234, 300, 20, bold: true));
         // The port comes from the command line first, then the existing install, then 8443.
         // NumericUpDown throws ArgumentOutOfRangeException if that value falls outside 1024–65535.
         _port = new NumericUpDown { Left = 0, Top = 256, Width = 110, Minimum = 1024, Maximum = 65535, Value = _cli.Port ?? previous?.Port ?? 8443 };
         page.Controls.Add(_port);
-        page.Controls.Add(Text_("Le panneau sera joignable sur https://localhost:<port>. Le port est ouvert dans le pare-feu Windows.", 0, 286, 640, 18, muted: true));
+        page.Controls.Add(NewLabel("Le panneau sera joignable sur https://localhost:<port>. Le port est ouvert dans le pare-feu Windows.", 0, 286, 640, 18, muted: true));
         _locationsError = new Label { Left = 0, Top = 316, Width = 640, Height = 70, ForeColor = Color.Firebrick, AutoSize = false };
         page.Controls.Add(_locationsError);
     }
@@ -195,16 +194,16 @@ internal sealed class SetupForm : Form
     private void BuildSummary()
     {
         var page = NewPage(Step.Summary);
-        page.Controls.Add(Text_("Prêt à installer", 0, 4, 640, 26, bold: true));
-        _summary = Text_("", 0, 40, 640, 220);
+        page.Controls.Add(NewLabel("Prêt à installer", 0, 4, 640, 26, bold: true));
+        _summary = NewLabel("", 0, 40, 640, 220);
         page.Controls.Add(_summary);
-        page.Controls.Add(Text_("L'installation crée un service Windows, ouvre un port du pare-feu et ajoute BRANEREL GamePanel à « Applications et fonctionnalités ». Une fenêtre de confirmation Windows (UAC) a déjà été acceptée pour cela.", 0, 280, 640, 50, muted: true));
+        page.Controls.Add(NewLabel("L'installation crée un service Windows, ouvre un port du pare-feu et ajoute BRANEREL GamePanel à « Applications et fonctionnalités ». Une fenêtre de confirmation Windows (UAC) a déjà été acceptée pour cela.", 0, 280, 640, 50, muted: true));
     }
 
     private void BuildInstalling()
     {
         var page = NewPage(Step.Installing);
-        page.Controls.Add(Text_("Installation en cours…", 0, 4, 640, 26, bold: true));
+        page.Controls.Add(NewLabel("Installation en cours…", 0, 4, 640, 26, bold: true));
         _progress = new ProgressBar { Left = 0, Top = 38, Width = 640, Height = 16, Style = ProgressBarStyle.Marquee };
         page.Controls.Add(_progress);
         _log = new TextBox { Left = 0, Top = 66, Width = 640, Height = 262, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, BackColor = Color.White, Font = new Font("Consolas", 9f) };
@@ -214,8 +213,8 @@ internal sealed class SetupForm : Form
     private void BuildDone()
     {
         var page = NewPage(Step.Done);
-        _doneTitle = Text_("", 0, 4, 640, 28, bold: true);
-        _doneText = Text_("", 0, 40, 640, 120);
+        _doneTitle = NewLabel("", 0, 4, 640, 28, bold: true);
+        _doneText = NewLabel("", 0, 40, 640, 120);
         page.Controls.Add(_doneTitle);
         page.Controls.Add(_doneText);
         _token = new TextBox { Left = 0, Top = 170, Width = 360, ReadOnly = true, Font = new Font("Consolas", 12f), Visible = false };
@@ -230,7 +229,7 @@ internal sealed class SetupForm : Form
     private (TextBox Box, Button Picker) AddFolder(Panel page, string label, string help, int y, string value,
         string? placeholder = null, bool locked = false)
     {
-        page.Controls.Add(Text_(label, 0, y, 640, 20, bold: true));
+        page.Controls.Add(NewLabel(label, 0, y, 640, 20, bold: true));
         var box = new TextBox { Left = 0, Top = y + 22, Width = 540, Text = value, ReadOnly = locked };
         if (placeholder != null) box.PlaceholderText = placeholder;
         var pick = new Button { Text = "Parcourir…", Left = 550, Top = y + 20, Width = 90, Height = 27, FlatStyle = FlatStyle.System, Enabled = !locked };
@@ -246,7 +245,7 @@ internal sealed class SetupForm : Form
         };
         page.Controls.Add(box);
         page.Controls.Add(pick);
-        page.Controls.Add(Text_(help, 0, y + 50, 640, 18, muted: true));
+        page.Controls.Add(NewLabel(help, 0, y + 50, 640, 18, muted: true));
         return (box, pick);
     }
 
@@ -323,8 +322,7 @@ internal sealed class SetupForm : Form
             var installer = new Installer(_ops, _payload, line => BeginInvoke(() => _log.AppendText(line + "\r\n")), !_cli.DryRun, null);
             // Task.Run keeps the window painting and the log scrolling while the install runs. The
             // await resumes on the UI thread, so the code after it may touch controls directly.
-            var result = await Task.Run(() => installer.RunAsync(CurrentOptions(), _existing));
-            _result = result;
+            _result = await Task.Run(() => installer.RunAsync(CurrentOptions(), _existing));
             _failed = false;
         }
         catch (Exception ex)
