@@ -128,7 +128,7 @@ public sealed class FtpServer : IHostedService, IDisposable
     /// <summary>
     /// These defaults are used only until the first ApplyAsync reads the settings.
     /// </summary>
-    private FtpConfig _config = new(false, 2121, 50_000, 50_099, "");
+    private FtpConfig _config = new(false, FtpSettings.DefaultPort, FtpSettings.DefaultPasvStart, FtpSettings.DefaultPasvEnd, "");
     private string? _error;
     private string _firewall = "off";
     private long _nextSessionId;
