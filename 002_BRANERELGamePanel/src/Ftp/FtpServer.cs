@@ -37,7 +37,7 @@ internal sealed class PassiveListener(TcpListener listener, int port) : IDisposa
 
 /// <summary>
 /// Serveur FTP(S) des instances : un compte = une instance, enfermé dans
-/// son dossier par <see cref="InstancePath"/>.
+/// son dossier par <see cref="FtpPaths"/>.
 ///
 /// Toujours en TLS implicite sur le port de contrôle : les mots de passe ne
 /// doivent pas circuler en clair. Le certificat est créé une fois puis
