@@ -90,7 +90,7 @@ public sealed class UpdateClient
                 return ManifestResult.Fail("Réponse du site de mises à jour illisible (format inconnu).");
             // Only an explicit false means up to date; a missing "available" is read as an
             // announcement.
-            if (root.TryGetProperty("available", out JsonElement a) && a.ValueKind == JsonValueKind.False)
+            if (root.TryGetProperty("available", out JsonElement available) && available.ValueKind == JsonValueKind.False)
                 return ManifestResult.None;
 
             string? version = ReadOptionalString(root, "version");

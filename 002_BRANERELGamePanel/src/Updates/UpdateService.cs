@@ -474,7 +474,7 @@ public sealed class UpdateService
 	public void ProcessStartup()
 	{
 		// When an outcome is read, ConsumeOutcome has already deleted pending.json.
-		bool had = ConsumeOutcome();
+		bool hadOutcome = ConsumeOutcome();
 
 		// Installation lancée mais aucun résultat : elle n'est signalée comme échouée
 		// qu'une fois, et seulement si c'est encore la même installation qui est en cause.
@@ -489,7 +489,7 @@ public sealed class UpdateService
 				// dernière entrée est « started » vers une version encore plus récente.
 				bool failed = false;
 				UpdateHistoryEntry? last = null;
-				if (!had)
+				if (!hadOutcome)
 				{
 					last = History().FirstOrDefault();
 					// A failure is recorded only if the last entry is "started" and its target is
@@ -505,7 +505,7 @@ public sealed class UpdateService
 						"L'installation n'a pas abouti (aucun résultat enregistré)."));
 					store.Set(BlockedKey, last.To);
 				}
-				else if (!had)
+				else if (!hadOutcome)
 				{
 					// Aucun résultat et rien à signaler : le fichier en attente n'a plus lieu d'être.
 					File.Delete(pending);
