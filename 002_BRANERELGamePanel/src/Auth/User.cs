@@ -64,7 +64,7 @@ public sealed class UserStore
             INSERT INTO users (username, password_hash, role, role_id, security_stamp, created_at)
             SELECT $u, $h, $r, $rid, $s, $c WHERE NOT EXISTS (SELECT 1 FROM users);
             """,
-            ("$u", username), ("$h", hash), ("$r", "admin"), ("$rid", 1L), ("$s", NewStamp()),
+            ("$u", username), ("$h", hash), ("$r", "admin"), ("$rid", RoleStore.AdminRoleId), ("$s", NewStamp()),
             ("$c", DateTime.UtcNow.ToString("O")));
 
         // The row is read again to get the id the database assigned.
@@ -176,7 +176,7 @@ public sealed class UserStore
         r.GetInt64(r.GetOrdinal("totp_enabled")) == 1,
         r.GetInt64(r.GetOrdinal("disabled")) == 1,
         r.IsDBNull(r.GetOrdinal("role_id"))
-            ? (r.GetString(r.GetOrdinal("role")) == "admin" ? 1L : 4L)
+            ? (r.GetString(r.GetOrdinal("role")) == "admin" ? RoleStore.AdminRoleId : RoleStore.FallbackRoleId)
             : r.GetInt64(r.GetOrdinal("role_id")));
 
     /// <summary>
