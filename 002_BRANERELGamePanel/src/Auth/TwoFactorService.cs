@@ -158,13 +158,13 @@ public sealed class TwoFactorService
         var hash = HashRecoveryCode(normalized);
         // Setting used_at in the same statement that matches the hash makes each recovery code
         // single-use. A second try, even a concurrent one, changes no row.
-        var changed2 = conn.Execute(
+        var consumed = conn.Execute(
             """
             UPDATE recovery_codes SET used_at = $now
             WHERE user_id = $id AND code_hash = $hash AND used_at IS NULL;
             """,
             ("$now", DateTime.UtcNow.ToString("O")), ("$id", userId), ("$hash", hash));
-        return changed2 == 1 ? TwoFactorCheck.RecoveryCodeUsed : TwoFactorCheck.Invalid;
+        return consumed == 1 ? TwoFactorCheck.RecoveryCodeUsed : TwoFactorCheck.Invalid;
     }
 
     // ----- 登录中间态 ------------------------------------------------------
