@@ -27,7 +27,7 @@ public sealed class InstanceAccess(Database db, RoleStore roles) {
         var role = roles.Get(Perm.RoleId(principal));
 
         // Pas de rôle, pas de droit, pas de serveur.
-        if (role is null || !role.Has("instance.view"))
+        if (role is null || !role.Has(Perm.View))
             return new HashSet<long>();
 
         // A missing or non-numeric NameIdentifier claim gives no instances rather than an error.
