@@ -235,7 +235,7 @@ public sealed partial class BackupService
 
         var createdAt = DateTime.UtcNow;
         var manifest = new BackupManifest(
-            "BRANEREL-BACKUP-V1", createdAt, SystemEndpoints.Version, kind, label,
+            BackupArchive.Format, createdAt, SystemEndpoints.Version, kind, label,
             new BackupInstanceInfo(instance.Id, instance.Name, instance.Game, instance.Map,
                 instance.MaxPlayers, instance.Hostname, instance.JoinPassword, instance.AdminPassword),
             _mods.ForInstance(instance.Id).Select(entry => (entry, mod: _mods.Get(entry.ModId)))
@@ -285,7 +285,7 @@ public sealed partial class BackupService
 
         // La mission et la persistance désignent des fichiers liés à UNE carte précise : mélanger
         // la mission d'une carte avec la persistance d'une autre donnerait un serveur inconsistant.
-        if ((categories.Contains("mission") || categories.Contains("persistence"))
+        if ((categories.Contains(BackupCategory.Mission) || categories.Contains(BackupCategory.Persistence))
             && !manifest.Instance.Map.Equals(instance.Map, StringComparison.OrdinalIgnoreCase))
         {
             return (null, "Cette sauvegarde vient d'une instance sur une autre carte (" + manifest.Instance.Map
@@ -341,7 +341,7 @@ public sealed partial class BackupService
 
                         // Panel state is reapplied only when config was among the restored
                         // categories.
-                        if (categories.Contains("config"))
+                        if (categories.Contains(BackupCategory.Config))
                         {
                             ApplyConfigState(instance, manifest, applySettings: true, job.Log);
                         }
@@ -370,9 +370,9 @@ public sealed partial class BackupService
         var wanted = scope switch
         {
             "all" => BackupCategory.All.ToList(),
-            "config" => new List<string> { "config" },
-            "mission" => new List<string> { "mission" },
-            "persistence" => new List<string> { "persistence" },
+            "config" => new List<string> { BackupCategory.Config },
+            "mission" => new List<string> { BackupCategory.Mission },
+            "persistence" => new List<string> { BackupCategory.Persistence },
             _ => null,
         };
         if (wanted is null)
