@@ -163,34 +163,34 @@ public sealed class ScheduleService : BackgroundService
         {
             // Skips an action whose target state already holds. A restart on a running server
             // falls through to stop and then start.
-            case "restart" when !running:
+            case ScheduleAction.Restart when !running:
                 _store.AddEvent(id, rule.Id, "skipped", "Redémarrage ignoré : le serveur est arrêté."); return;
-            case "stop" when !running:
+            case ScheduleAction.Stop when !running:
                 _store.AddEvent(id, rule.Id, "skipped", "Arrêt ignoré : le serveur est déjà arrêté."); return;
-            case "start" when running:
+            case ScheduleAction.Start when running:
                 _store.AddEvent(id, rule.Id, "skipped", "Démarrage ignoré : le serveur tourne déjà."); return;
         }
 
-        if (rule.Action != "start")
+        if (rule.Action != ScheduleAction.Start)
         {
             _store.AddEvent(id, rule.Id, "stopping", "Arrêt propre du serveur…");
             await _supervisor.StopAsync(id, false);
         }
 
-        if (rule.Action == "stop")
+        if (rule.Action == ScheduleAction.Stop)
         {
             _store.AddEvent(id, rule.Id, "done", "Serveur arrêté comme prévu.");
             return;
         }
 
-        if (rule.Action == "restart")
+        if (rule.Action == ScheduleAction.Restart)
             await Task.Delay(TimeSpan.FromSeconds(2));
 
         // Reloads the instance so the start uses its current settings, and falls back to the
         // snapshot if the instance is gone.
         var (ok, error) = _supervisor.Start(_instances.Get(id) ?? instance);
         _store.AddEvent(id, rule.Id, ok ? "done" : "error",
-            ok ? (rule.Action == "restart" ? "Redémarrage effectué." : "Serveur démarré comme prévu.")
+            ok ? (rule.Action == ScheduleAction.Restart ? "Redémarrage effectué." : "Serveur démarré comme prévu.")
                : "Démarrage impossible : " + error);
     }
 

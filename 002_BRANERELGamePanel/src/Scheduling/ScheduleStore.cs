@@ -74,7 +74,7 @@ public sealed class ScheduleStore(Database db)
         c.Execute("""
             INSERT INTO schedule_events (at, instance_id, rule_id, event, detail)
             VALUES ($at, $i, $r, $e, $d);
-            """, ("$at", DateTime.UtcNow.ToString("O")), ("$i", instanceId), ("$r", (object?)ruleId),
+            """, ("$at", DateTime.UtcNow.ToString("O")), ("$i", instanceId), ("$r", ruleId),
             ("$e", @event), ("$d", detail));
         // Keeps only the newest KeepEvents rows for this instance by id, so the log stays bounded
         // without a separate cleanup job.
