@@ -70,10 +70,10 @@ public sealed partial class WorkshopService(
         // Only requested ids are reported as missing. Dependencies that were not found are dropped
         // silently.
         var notFound = requested.Where(id => !known.ContainsKey(id)).ToList();
-        var ids2 = known.Keys.ToList();
+        var knownIds = known.Keys.ToList();
         // Counts dependencies as known items that were not requested, e.g. 5 known with 2 of them
         // requested gives 3.
-        return new AddResult(added, already, notFound, known.Count - requested.Count(known.ContainsKey), ids2);
+        return new AddResult(added, already, notFound, known.Count - requested.Count(known.ContainsKey), knownIds);
     }
 
     public async Task<IReadOnlyList<Mod>> RefreshAsync(CancellationToken ct)

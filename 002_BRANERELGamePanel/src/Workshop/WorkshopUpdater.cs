@@ -41,13 +41,13 @@ public sealed class WorkshopUpdater : BackgroundService
     private readonly SemaphoreSlim _busy = new(1, 1);
 
     public WorkshopUpdater(WorkshopService workshop, WorkshopSettings settings, SteamService steam,
-        GameServerService dayz, InstanceStore instances, InstanceSupervisor supervisor,
+        GameServerService gameServers, InstanceStore instances, InstanceSupervisor supervisor,
         ModStore mods, ILogger<WorkshopUpdater> logger)
     {
         _workshop = workshop;
         _settings = settings;
         _steam = steam;
-        _gameServers = dayz;
+        _gameServers = gameServers;
         _instances = instances;
         _supervisor = supervisor;
         _mods = mods;
