@@ -9,7 +9,7 @@ namespace BRANEREL.GamePanel.Api;
 public sealed record RoleRequest(string Name, IReadOnlyList<string> Permissions);
 
 /// <summary>
-/// 權限角色 CRUD。檢視需 panel.users；變更需 admin。
+/// Rôles et droits : lecture avec panel.users, modification réservée aux administrateurs.
 /// </summary>
 public static class RoleEndpoints
 {

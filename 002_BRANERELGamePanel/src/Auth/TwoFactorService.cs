@@ -8,25 +8,25 @@ using BRANEREL.GamePanel.Infrastructure;
 namespace BRANEREL.GamePanel.Auth;
 
 /// <summary>
-/// 两步验证：标准 TOTP（RFC 6238）+ 恢复码。
+/// Validation en deux étapes : TOTP standard (RFC 6238) et codes de secours.
 ///
-/// 2FA 复用站点本来的依赖：Data Protection 保护 TOTP 密钥与临时登录凭据，SHA256
-/// 保存一次性恢复码。
+/// La 2FA reprend les outils déjà présents : Data Protection protège les secrets TOTP et les jetons
+/// de connexion temporaires, SHA256 garde les codes de secours à usage unique.
 /// </summary>
 public sealed class TwoFactorService
 {
-    /// <summary>登录密码验证通过后，给下一步（2FA 输码）用的临时凭据。</summary>
+    /// <summary>Durée du jeton temporaire donné après le mot de passe, pour l'étape suivante (saisie du code).</summary>
     private static readonly TimeSpan ChallengeLifetime = TimeSpan.FromMinutes(5);
 
-    /// <summary>恢复码数量。</summary>
+    /// <summary>Nombre de codes de secours.</summary>
     private const int RecoveryCodeCount = 10;
 
-    /// <summary>恢复码字符集：去掉易混淆字符（I/O/0/1/L）。</summary>
+    /// <summary>Alphabet des codes de secours, sans les caractères faciles à confondre (I/O/0/1/L).</summary>
     private const string RecoveryAlphabet = "ABCDEFGHJKLMNPQRSTUVWXYZ23456789";
 
     private readonly Database _db;
-    private readonly IDataProtector _secrets;        // 存储加密（TOTP 密钥）
-    private readonly ITimeLimitedDataProtector _challenges;   // 自带过期时间的登录凭据
+    private readonly IDataProtector _secrets;        // chiffrement au repos (secrets TOTP)
+    private readonly ITimeLimitedDataProtector _challenges;   // jetons de connexion à durée limitée
 
     public TwoFactorService(Database db, IDataProtectionProvider protection)
     {
@@ -37,9 +37,9 @@ public sealed class TwoFactorService
         _challenges = protection.CreateProtector("BRANEREL.TwoFactor.Challenge").ToTimeLimitedDataProtector();
     }
 
-    // ----- 开通 / 关闭 ----------------------------------------------------
+    // ----- activation / désactivation ---------------------------------------
 
-    /// <summary>生成待确认密钥和 otpauth:// 链接，变成登录后可选的 2FA。</summary>
+    /// <summary>Crée un secret à confirmer et son lien otpauth:// ; la 2FA reste facultative après connexion.</summary>
     public TwoFactorSetup BeginSetup(User user)
     {
         var secret = Totp.NewSecret();
@@ -53,13 +53,13 @@ public sealed class TwoFactorService
                 ("$id", user.Id));
         }
 
-        // label 带入本机计算机名，方便在身份认证器列表里分辨。
+        // Le libellé porte le nom de cet ordinateur, pour le reconnaître dans la liste de l'application d'authentification.
         var label = "BRANEREL GamePanel (" + Environment.MachineName + ")";
         var base32 = Totp.ToBase32(secret);
         var uri = $"otpauth://totp/{Uri.EscapeDataString(label)}:{Uri.EscapeDataString(user.Username)}" +
                   $"?secret={base32}&issuer={Uri.EscapeDataString(label)}&digits={Totp.Digits}&period={Totp.PeriodSeconds}";
 
-        // 生成本地 PNG data URI，避免再向第三方二维码服务发起跨站图片请求。
+        // Le QR code est une data URI PNG faite ici : aucune image n'est demandée à un service tiers.
         var pngBytes = PngByteQRCodeHelper.GetQRCode(uri, QRCodeGenerator.ECCLevel.M, 6);
         var qrDataUri = "data:image/png;base64," + Convert.ToBase64String(pngBytes);
 
@@ -67,7 +67,7 @@ public sealed class TwoFactorService
         return new TwoFactorSetup(FormatInGroups(base32, 4), uri, qrDataUri);
     }
 
-    /// <summary>待确认密钥 + 输入的码全部正确 -> 启用 2FA，返回恢复码。</summary>
+    /// <summary>Secret à confirmer et code saisi corrects : active la 2FA et renvoie les codes de secours.</summary>
     public string[]? Enable(long userId, string code)
     {
         using var conn = _db.Open();
@@ -82,7 +82,7 @@ public sealed class TwoFactorService
         var codes = NewRecoveryCodes();
         using var tx = conn.BeginTransaction();
 
-        // 启用、记录本次已用时间步和恢复码原子落库；缺任一步都不能进入已开启 2FA 状态。
+        // Activation, pas de temps utilisé et codes de secours sont écrits ensemble : sans l'un d'eux, la 2FA ne passe pas à l'état activé.
         tx.Execute(
             """
             UPDATE users
@@ -98,7 +98,7 @@ public sealed class TwoFactorService
         return codes;
     }
 
-    /// <summary>关闭 2FA（调用方已确认用户刚输对一个码）。</summary>
+    /// <summary>Désactive la 2FA (l'appelant a vérifié que l'utilisateur vient de saisir un bon code).</summary>
     public void Disable(long userId)
     {
         using var conn = _db.Open();
@@ -114,7 +114,7 @@ public sealed class TwoFactorService
         tx.Commit();
     }
 
-    /// <summary>剩余可用的恢复码个数。</summary>
+    /// <summary>Nombre de codes de secours encore utilisables.</summary>
     public int RemainingRecoveryCodes(long userId)
     {
         using var conn = _db.Open();
@@ -123,9 +123,9 @@ public sealed class TwoFactorService
             ("$id", userId)));
     }
 
-    // ----- 登录时的校验 ----------------------------------------------------
+    // ----- vérification à la connexion ---------------------------------------
 
-    /// <summary>校验用户输入的码：6 位数字走 TOTP，否则走恢复码。恢复码验证后作废。</summary>
+    /// <summary>Vérifie le code saisi : 6 chiffres pour le TOTP, sinon un code de secours, qui est alors invalidé.</summary>
     public TwoFactorCheck Verify(long userId, string code)
     {
         var normalized = Normalize(code);
@@ -167,18 +167,19 @@ public sealed class TwoFactorService
         return consumed == 1 ? TwoFactorCheck.RecoveryCodeUsed : TwoFactorCheck.Invalid;
     }
 
-    // ----- 登录中间态 ------------------------------------------------------
+    // ----- connexion en cours ------------------------------------------------
 
     /// <summary>
-    /// 密码正确、但还没完成 2FA。下一步（输码）需要一个凭据来证明这一点，同时要
-    /// 让调用方不能用它申请 cookie 绕过 2FA。
+    /// Mot de passe correct, 2FA pas encore faite. L'étape suivante (saisie du code) demande un jeton qui
+    /// le prouve, sans que l'appelant puisse s'en servir pour obtenir un cookie et sauter la 2FA.
     ///
-    /// 凭据里绑定用户 id 和当前 security_stamp：改了密码会换 stamp，旧凭据立刻失效。
+    /// Le jeton lie l'id de l'utilisateur et son security_stamp : changer de mot de passe change le stamp,
+    /// et les anciens jetons ne valent plus rien.
     /// </summary>
     public string CreateChallenge(User user, bool remember)
         => _challenges.Protect($"{user.Id}|{user.SecurityStamp}|{(remember ? 1 : 0)}", ChallengeLifetime);
 
-    /// <summary>解出凭据。过期或被改过时返回 false。</summary>
+    /// <summary>Lit un jeton ; false s'il a expiré ou a été modifié.</summary>
     public bool TryReadChallenge(string? challenge, out long userId, out string stamp, out bool remember)
     {
         userId = 0;
@@ -203,9 +204,9 @@ public sealed class TwoFactorService
         }
     }
 
-    // ----- 恢复码 ----------------------------------------------------------
+    // ----- codes de secours --------------------------------------------------
 
-    /// <summary>生成一批恢复码。明文只返回这一次，库里只存哈希。</summary>
+    /// <summary>Crée une série de codes de secours : en clair une seule fois, la base n'en garde que le hachage.</summary>
     private static string[] NewRecoveryCodes()
         => [.. Enumerable.Range(0, RecoveryCodeCount)
                          .Select(_ => FormatInGroups(RandomNumberGenerator.GetString(RecoveryAlphabet, RecoveryCodeCount), 5, '-'))];
@@ -224,11 +225,11 @@ public sealed class TwoFactorService
     private static string HashRecoveryCode(string normalized)
         => Convert.ToHexString(SHA256.HashData(Encoding.ASCII.GetBytes(normalized)));
 
-    /// <summary>去掉输入框里可能带的空格、连字符，统一成纯字母数字、大写。</summary>
+    /// <summary>Retire les espaces et tirets saisis et ne garde que lettres et chiffres, en majuscules.</summary>
     private static string? Normalize(string code)
     {
         if (string.IsNullOrWhiteSpace(code)) return null;
-        // TOTP（6 位）和恢复码（10 位）都是纯字母数字，不会合法地含空白。
+        // Le TOTP (6 caractères) et les codes de secours (10) ne contiennent que lettres et chiffres, jamais d'espace.
         var normalized = new string(code.Where(char.IsAsciiLetterOrDigit).ToArray()).ToUpperInvariant();
         // Input that is empty after filtering, e.g. "--", or longer than 32 characters is
         // rejected.

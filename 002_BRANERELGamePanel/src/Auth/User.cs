@@ -4,7 +4,7 @@ using BRANEREL.GamePanel.Infrastructure;
 namespace BRANEREL.GamePanel.Auth;
 
 /// <summary>
-/// users 表对应的记录。
+/// Une ligne de la table users.
 /// </summary>
 public sealed record User(
     long Id,
@@ -51,7 +51,7 @@ public sealed class UserStore
         return conn.QuerySingle($"SELECT {Columns} FROM users WHERE username = $u;", Map, ("$u", username));
     }
 
-    /// <summary>首个管理员注册。数据库里已有用户时返回 null（防止绕过注册开关攻破站点）。</summary>
+    /// <summary>Crée le premier administrateur ; null si la base a déjà un utilisateur (personne ne contourne ainsi la fin de l'installation).</summary>
     public User? CreateFirstAdmin(string username, string password)
     {
         var hash = PasswordHasher.Hash(password);
@@ -71,7 +71,7 @@ public sealed class UserStore
         return affected == 1 ? FindByUsername(username) : null;
     }
 
-    /// <summary>按用户名（不区分大小写）排序列出全部用户。</summary>
+    /// <summary>Tous les utilisateurs, triés par nom sans tenir compte de la casse.</summary>
     public IReadOnlyList<User> List()
     {
         using var conn = database.Open();
@@ -86,7 +86,7 @@ public sealed class UserStore
         return users;
     }
 
-    /// <summary>新建用户。用户名（不区分大小写）已存在时返回 null。</summary>
+    /// <summary>Crée un utilisateur ; null si le nom existe déjà (sans tenir compte de la casse).</summary>
     public User? Create(string username, string password, Role role)
     {
         var hash = PasswordHasher.Hash(password);
@@ -105,7 +105,7 @@ public sealed class UserStore
         return affected == 1 ? FindByUsername(username) : null;
     }
 
-    /// <summary>修改角色与停用状态。同时换 security_stamp，让该用户已登录的 cookie 失效。</summary>
+    /// <summary>Change le rôle et l'état désactivé, et le security_stamp, ce qui invalide les cookies de cet utilisateur.</summary>
     public void Update(long id, Role role, bool disabled)
     {
         using var conn = database.Open();
@@ -122,7 +122,7 @@ public sealed class UserStore
     /// </summary>
     private static string RoleName(Role role) => role.IsAdmin ? "admin" : "user";
 
-    /// <summary>修改密码。换 security_stamp，让该用户已登录的所有 cookie 失效。</summary>
+    /// <summary>Change le mot de passe et le security_stamp, ce qui invalide tous les cookies de cet utilisateur.</summary>
     public void SetPassword(long id, string password)
     {
         var hash = PasswordHasher.Hash(password);
@@ -139,7 +139,7 @@ public sealed class UserStore
         conn.Execute("DELETE FROM users WHERE id = $id;", ("$id", id));
     }
 
-    /// <summary>未停用的管理员个数，可排除指定用户。</summary>
+    /// <summary>Nombre d'administrateurs actifs, en excluant au besoin un utilisateur.</summary>
     public int CountActiveAdmins(long? excluding = null)
     {
         using var conn = database.Open();

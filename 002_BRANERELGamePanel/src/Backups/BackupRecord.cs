@@ -1,16 +1,16 @@
 namespace BRANEREL.GamePanel.Backups;
 
-/// <summary>一个备份记录。</summary>
-/// <param name="Id">主键</param>
-/// <param name="FileName">压缩包文件名</param>
-/// <param name="InstanceId">归属实例 id，可为空</param>
-/// <param name="InstanceName">归属实例名</param>
-/// <param name="Kind">备份类型</param>
-/// <param name="Label">用户备注</param>
-/// <param name="Map">地图</param>
-/// <param name="CreatedAt">创建时间</param>
-/// <param name="SizeBytes">压缩包大小（字节）</param>
-/// <param name="Categories">分类统计</param>
+/// <summary>Une sauvegarde enregistrée.</summary>
+/// <param name="Id">Clé primaire</param>
+/// <param name="FileName">Nom du fichier d'archive</param>
+/// <param name="InstanceId">Id de l'instance sauvegardée, peut être nul</param>
+/// <param name="InstanceName">Nom de l'instance sauvegardée</param>
+/// <param name="Kind">Type de sauvegarde</param>
+/// <param name="Label">Note de l'utilisateur</param>
+/// <param name="Map">Carte</param>
+/// <param name="CreatedAt">Date de création</param>
+/// <param name="SizeBytes">Taille de l'archive (octets)</param>
+/// <param name="Categories">Statistiques par catégorie</param>
 public sealed record BackupRecord(
     long Id,
     string FileName,

@@ -1,5 +1,5 @@
 namespace BRANEREL.GamePanel.Backups;
 
-/// <summary>恢复快照结果。</summary>
-/// <param name="FilesByCategory">各分类恢复的文件数量映射</param>
+/// <summary>Résultat d'une restauration.</summary>
+/// <param name="FilesByCategory">Nombre de fichiers restaurés par catégorie</param>
 public sealed record RestoreStats(IReadOnlyDictionary<string, int> FilesByCategory);

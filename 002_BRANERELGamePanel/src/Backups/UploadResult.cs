@@ -1,9 +1,9 @@
 namespace BRANEREL.GamePanel.Backups;
 
-/// <summary>分片上传的结构化结果。</summary>
-/// <param name="Status">进度状态</param>
-/// <param name="Done">是否已完成</param>
-/// <param name="Received">已接收字节数</param>
-/// <param name="Backup">完成后的备份记录</param>
-/// <param name="Error">失败原因</param>
+/// <summary>Résultat d'un envoi par morceaux.</summary>
+/// <param name="Status">Code de statut HTTP de la réponse</param>
+/// <param name="Done">Envoi terminé</param>
+/// <param name="Received">Octets déjà reçus</param>
+/// <param name="Backup">La sauvegarde créée, une fois l'envoi terminé</param>
+/// <param name="Error">Raison de l'échec</param>
 public sealed record UploadResult(int Status, bool Done, long Received, BackupRecord? Backup = null, string? Error = null);
