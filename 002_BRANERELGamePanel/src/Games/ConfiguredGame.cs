@@ -20,7 +20,7 @@ public abstract class ConfiguredGame : GameDefinition
     /// <summary>
     /// Nombre de places essayées pour proposer des ports à une nouvelle instance.
     /// </summary>
-    private const int MaxInstances = 100;
+    private const int SlotsTried = 100;
 
     /// <summary>
     /// Le port du jeu et l'écart entre les instances.
@@ -86,16 +86,16 @@ public abstract class ConfiguredGame : GameDefinition
     public override PortSet? NextPorts(IReadOnlyList<Instance> existing)
     {
         var used = PortsInUse(existing);
-        for (var step = 0; step < MaxInstances; step++)
+        for (var step = 0; step < SlotsTried; step++)
         {
             // Example: Base 27015 with Stride 1 at step 2 gives 27017; with Stride 3 it gives
             // 27021.
-            int offset(PortRole r) => r.Base + (step * r.Stride);
+            int offset(PortRole role) => role.Base + (step * role.Stride);
             // Roles the game does not serve stay at 0. OwnedPorts leaves them out, so a 0 never
             // reaches the checks below.
             var set = new PortSet(offset(GameRole),
                 QueryRole is { } q ? offset(q) : 0,
-                RconRole is { } r2 ? offset(r2) : 0);
+                RconRole is { } r ? offset(r) : 0);
 
             var needed = OwnedPorts(set).Select(p => p.Port).ToList();
             // The cheap checks run first, so PortAllocator is only asked about sets that already
