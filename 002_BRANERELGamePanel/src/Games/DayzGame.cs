@@ -172,9 +172,9 @@ public sealed partial class DayzGame : GameDefinition
         yield return "-profiles=profiles";
         yield return "-BEpath=battleye";
         // Logs joueurs actifs par défaut + détection de gel serveur.
-        foreach (var per in new[] { "-dologs", "-adminlog", "-netlog", "-freezeCheck" })
+        foreach (var option in new[] { "-dologs", "-adminlog", "-netlog", "-freezeCheck" })
         {
-            yield return per;
+            yield return option;
         }
         // Server-only mods go to -serverMod and the rest to -mod, each joined with ';' in the
         // given order and left out when empty: @A and @B give -mod=@A;@B.

@@ -114,15 +114,15 @@ public sealed class EnshroudedGame : ConfiguredGame
 
     /// <summary>Un groupe d'accès du jeu (le format de « enshrouded_server.json »).</summary>
     private static JsonObject Group(string name, string password,
-        bool admin, bool inventories, bool world, bool edit, bool extend) => new()
+        bool admin, bool inventories, bool editWorld, bool editBase, bool extendBase) => new()
     {
         ["name"] = name,
         ["password"] = password,
         ["canKickBan"] = admin,
         ["canAccessInventories"] = inventories,
-        ["canEditWorld"] = world,
-        ["canEditBase"] = edit,
-        ["canExtendBase"] = extend,
+        ["canEditWorld"] = editWorld,
+        ["canEditBase"] = editBase,
+        ["canExtendBase"] = extendBase,
         ["reservedSlots"] = 0,
     };
 
