@@ -51,7 +51,7 @@ public sealed class ArkAscendedGame : ConfiguredGame
     protected override PortRole GameRole => new(7777, Udp: true, Tcp: false, Firewall: true, Stride: 10);
     protected override PortRole QueryRole => new(27015, Udp: true, Tcp: false, Firewall: true, Stride: 10);
     /// <summary>
-    /// RCon is the only TCP role and the only one with CrossFirewall false, which matches its
+    /// RCon is the only TCP role and the only one with Firewall false, which matches its
     /// "local" label.
     /// </summary>
     protected override PortRole RconRole => new(27020, Udp: false, Tcp: true, Firewall: false, Stride: 10);
