@@ -129,7 +129,7 @@ public abstract class ConfiguredGame : GameDefinition
     /// </summary>
     public override string? ValidatePorts(PortSet set, IEnumerable<Instance> others)
     {
-        // Les ports absents du formulaire arrivent å 0 : seuls ceux dits du jeu sont vérifiés.
+        // Les ports absents du formulaire arrivent à 0 : seuls ceux dits du jeu sont vérifiés.
         if (set.Game is < 1024 or > 65535)
         {
             return $"{GameLabel} : un numéro entre 1024 et 65535 est attendu.";
@@ -193,9 +193,9 @@ public abstract class ConfiguredGame : GameDefinition
     }
 
     /// <summary>
-    /// Rien å écrire à chaque démarrage pour les jeux de cette base : les
+    /// Rien à écrire à chaque démarrage pour les jeux de cette base : les
     /// réglages de jeu partent sur la ligne de commande. Le démarrage appelle
-    /// tout de même ici, pour un jeu qui aurait un fichier å fixer.
+    /// tout de même ici, pour un jeu qui aurait un fichier à fixer.
     /// </summary>
     public override void ApplyConfig(Instance instance)
     {
