@@ -46,7 +46,7 @@ public static class AccountEndpoints
                 return ApiResults.Error(400, "Mot de passe actuel incorrect.");
             // Only null and length are checked: a 10-character password passes and a 9-character
             // one fails.
-            if (body.New is null || body.New.Length < 10)
+            if (body.New is null || body.New.Length < AuthEndpoints.PasswordMinLength)
                 return ApiResults.Error(400, "Le nouveau mot de passe doit contenir au moins 10 caractères.");
 
             users.SetPassword(user.Id, body.New);

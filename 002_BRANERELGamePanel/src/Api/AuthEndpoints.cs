@@ -20,7 +20,6 @@ public static partial class AuthEndpoints
 
     /// <summary>Longueur minimale d'un mot de passe : la longueur prime sur la complexité.</summary>
     public const int PasswordMinLength = 10;
-    private const int MinPasswordLength = PasswordMinLength;
 
     // Hash factice comparé quand l'utilisateur n'existe pas : temps de réponse constant,
     // l'énumération des comptes par le chronomètre devient impossible.
@@ -210,8 +209,8 @@ public static partial class AuthEndpoints
         // The username is not trimmed here, so surrounding spaces fail the pattern.
         if (username is null || !UsernamePattern().IsMatch(username))
             return "L'identifiant doit faire 3 à 32 caractères (lettres, chiffres, . _ -).";
-        if (password is null || password.Length < MinPasswordLength)
-            return $"Le mot de passe doit contenir au moins {MinPasswordLength} caractères.";
+        if (password is null || password.Length < PasswordMinLength)
+            return $"Le mot de passe doit contenir au moins {PasswordMinLength} caractères.";
         return null;
     }
 

@@ -90,8 +90,8 @@ public static class UsersEndpoints
             if (targetRole.IsAdmin && !target.Disabled && (!newRole.IsAdmin || disabled) && users.CountActiveAdmins(id) == 0)
                 return ApiResults.Error(409, "Il doit rester au moins un administrateur actif.");
             // An empty or null password leaves the password unchanged.
-            if (!string.IsNullOrEmpty(body.Password) && body.Password.Length < 10)
-                return ApiResults.Error(400, $"Le mot de passe doit contenir au moins {10} caractères.");
+            if (!string.IsNullOrEmpty(body.Password) && body.Password.Length < AuthEndpoints.PasswordMinLength)
+                return ApiResults.Error(400, $"Le mot de passe doit contenir au moins {AuthEndpoints.PasswordMinLength} caractères.");
 
             List<long>? grant = null;
             // Null Instances keeps the existing grants; instances are ignored when the new role is
