@@ -218,7 +218,7 @@ public static partial class AuthEndpoints
     {
         // If the user's role is missing, role id 4 is used instead. That role must exist, or
         // role.Has throws.
-        var role = roles.Get(user.RoleId) ?? roles.Get(4L)!;
+        var role = roles.Get(user.RoleId) ?? roles.Get(RoleStore.FallbackRoleId)!;
         // Permissions are listed in catalog order, limited to the keys the role grants.
         List<string> granted = [.. Perm.Catalog.Where(p => role.Has(p.Key)).Select(p => p.Key)];
         return new UserDto(user.Id, user.Username, user.Role, user.LastLoginAt,

@@ -68,7 +68,7 @@ public static class UsersEndpoints
             var callerIsAdmin = InstanceAccess.IsAdmin(principal);
             // A missing stored role falls back to role 4, the same fallback as in ToDto and
             // delete.
-            var targetRole = roles.Get(target.RoleId) ?? roles.Get(4L)!;
+            var targetRole = roles.Get(target.RoleId) ?? roles.Get(RoleStore.FallbackRoleId)!;
             if (targetRole.IsAdmin && !callerIsAdmin)
                 return ApiResults.Error(403, "Seul un administrateur peut modifier un administrateur.");
 
@@ -128,7 +128,7 @@ public static class UsersEndpoints
         {
             var target = users.FindById(id);
             if (target == null) return ApiResults.Error(404, "Utilisateur introuvable.");
-            var targetIsAdmin = (roles.Get(target.RoleId) ?? roles.Get(4L)!).IsAdmin;
+            var targetIsAdmin = (roles.Get(target.RoleId) ?? roles.Get(RoleStore.FallbackRoleId)!).IsAdmin;
             if (targetIsAdmin && !InstanceAccess.IsAdmin(principal))
                 return ApiResults.Error(403, "Seul un administrateur peut supprimer un administrateur.");
             if (ApiResults.UserId(principal) == id)
@@ -144,7 +144,7 @@ public static class UsersEndpoints
 
     private static object ToDto(User u, RoleStore roles, IReadOnlySet<long> instances, bool blockedByLicense = false)
     {
-        var role = roles.Get(u.RoleId) ?? roles.Get(4L)!;
+        var role = roles.Get(u.RoleId) ?? roles.Get(RoleStore.FallbackRoleId)!;
         return new
         {
             u.Id,
