@@ -169,7 +169,7 @@ public static class FtpEndpoints
             pasvStart = cfg.PasvStart,
             pasvEnd = cfg.PasvEnd,
             publicHost = cfg.PublicHost,
-            defaults = new { port = 2121, pasvStart = 50000, pasvEnd = 50099 },
+            defaults = new { port = FtpSettings.DefaultPort, pasvStart = FtpSettings.DefaultPasvStart, pasvEnd = FtpSettings.DefaultPasvEnd },
             status = server.Status(),
         };
     }

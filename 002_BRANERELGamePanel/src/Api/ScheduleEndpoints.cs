@@ -54,7 +54,7 @@ public static class ScheduleEndpoints
 
             // The 20-rule cap applies only on creation and is checked before the form. An update
             // replaces a rule without changing the count.
-            if (store.ForInstance(id).Count >= 20)
+            if (store.ForInstance(id).Count >= ScheduleStore.MaxRulesPerInstance)
             {
                 return ApiResults.Error(400,
                     "20 règles au maximum par instance.");
