@@ -343,13 +343,13 @@ public static class InstanceEndpoints
             // With no kind given, the first log of the definition is used. A game with no logs
             // falls through to the empty key, which IsKnown must reject so that the "no log"
             // message is returned.
-            var k = kind ?? def.Logs.FirstOrDefault()?.Key ?? "";
-            if (!InstanceLogs.IsKnown(instance, k))
+            var logKey = kind ?? def.Logs.FirstOrDefault()?.Key ?? "";
+            if (!InstanceLogs.IsKnown(instance, logKey))
                 return ApiResults.Error(400, def.Logs.Count == 0
                     ? "Ce jeu n'a pas de journal lisible depuis le panneau."
                     : "Type de journal inconnu (" + string.Join(", ", def.Logs.Select(l => l.Key)) + ").");
             // Without a lines value, the last 300 lines are returned.
-            return Results.Ok(InstanceLogs.Read(instance, k, lines ?? 300));
+            return Results.Ok(InstanceLogs.Read(instance, logKey, lines ?? 300));
         });
     }
 

@@ -33,7 +33,7 @@ public static class SystemEndpoints
         api.MapGet("/system/status", (SystemMetrics metrics, ILicenseService license,
             LicenseManager licenses, UpdateService updates) =>
         {
-            (ulong totalMemory, ulong feeMemory) = metrics.GetMemory();
+            (ulong totalMemory, ulong freeMemory) = metrics.GetMemory();
             // The query is lazy, so drives are read when the response is serialised. Only fixed,
             // ready NTFS or ReFS volumes are listed, and the list may be empty.
             var drives = DriveInfo.GetDrives()
@@ -59,7 +59,7 @@ public static class SystemEndpoints
                     cpuPercent = metrics.CpuPercent,
                     // Seconds since the system started.
                     uptimeSeconds = Environment.TickCount64 / 1000,
-                    memory = new { total = totalMemory, used = totalMemory - feeMemory },
+                    memory = new { total = totalMemory, used = totalMemory - freeMemory },
                     disks = drives
                 },
                 license = license.Current,
