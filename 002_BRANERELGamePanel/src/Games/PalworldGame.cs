@@ -3,7 +3,7 @@ using BRANEREL.GamePanel.Instances;
 namespace BRANEREL.GamePanel.Games;
 
 /// <summary>
-/// Palworld. The server reads its settings from one Unreal INI file ({@link SettingsRelative}),
+/// Palworld. The server reads its settings from one Unreal INI file (<see cref="SettingsRelative"/>),
 /// whose [/Script/Pal.PalGameWorldSettings] section carries everything the panel offers; when the
 /// INI is missing, DefaultPalWorldSettings.ini serves as the starting point.
 /// Remote console: Valve's Source RCon (TCP, password = the administrator password) —
@@ -22,7 +22,7 @@ public sealed class PalworldGame : ConfiguredGame
     public override IReadOnlyList<string> ExeCandidates => [ExeName, "PalServer.exe"];
     public override string DownloadSizeHint => "environ 6 Go";
     // The saved world, created by the server itself: left out here, captured by the backup
-    // ({@link PersistenceDirs}) instead.
+    // (PersistenceDirs) instead.
     protected override IReadOnlyList<string> SkipFolders { get; } = ["Pal\\Saved"];
     public override bool GracefulStop => true;
     public override bool CanAnnounce => true;

@@ -5,7 +5,7 @@ namespace BRANEREL.GamePanel.Games;
 
 /// <summary>
 /// Rust. Settings go through startup arguments (seed, size, hostname, passwords…), then through
-/// the server's own files under server/&lt;identity&gt;/ ({@link ConfigDirs}: cfg\server.cfg for
+/// the server's own files under server/&lt;identity&gt;/ (<see cref="ConfigDirs"/>: cfg\server.cfg for
 /// startup commands, cfg\users.cfg for the administrators — both edited through the Files tab).
 /// Console access is WebRcon: a WebSocket on the instance's RCon port, local-only, sending and
 /// receiving JSON messages.
