@@ -81,7 +81,7 @@ public sealed class StarRuptureGame : GameDefinition
         [new GamePort(set.Game, Udp: true, Tcp: true)];
 
     /// <summary>
-    /// Unlike OwnedPorts, the firewall rule sets UdpLan to false and opens the port for internet
+    /// Unlike OwnedPorts, the firewall rule sets Tcp to false and opens the port for internet
     /// UDP only.
     /// </summary>
     public override IReadOnlyList<GamePort> FirewallPorts(PortSet set) =>
