@@ -117,12 +117,12 @@ public sealed class PalworldGame : ConfiguredGame
         var reply = await SourceRcon.RunAsync(instance.RconPort, instance.AdminPassword, "ShowPlayers", TimeSpan.FromSeconds(8));
         if (reply is null) return null;
         // Header "name,playeruid,steamid" first, then one row per player.
-        var lines = reply.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+        var players = reply.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
             .Count(l => !l.StartsWith("name,", StringComparison.OrdinalIgnoreCase));
         // Every non-empty line except the header counts as a player: a header plus three rows
         // gives 3, and a header alone gives 0. A null reply stays null, so an unreachable console
         // never reads as an empty server.
-        return new PlayerCount(lines, instance.MaxPlayers);
+        return new PlayerCount(players, instance.MaxPlayers);
     }
 
     // Palworld keeps its local settings and the world next to its binaries: captured as well.

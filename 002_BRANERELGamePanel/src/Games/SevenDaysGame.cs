@@ -106,7 +106,7 @@ public sealed class SevenDaysGame : ConfiguredGame
     {
         // The same dictionary is used at launch and on save from the editor, so both paths reset
         // exactly the same keys.
-        var m = new Dictionary<string, string>
+        var managed = new Dictionary<string, string>
         {
             ["ServerName"] = instance.Hostname,
             ["ServerPassword"] = instance.JoinPassword,
@@ -126,10 +126,10 @@ public sealed class SevenDaysGame : ConfiguredGame
         {
             // The seed and size are only written when Map is exactly "RWG" (case-sensitive). Fixed
             // maps leave any existing WorldGen keys untouched.
-            m["WorldGenSeed"] = Plain(instance.Name);
-            m["WorldGenSize"] = "6144";
+            managed["WorldGenSeed"] = Plain(instance.Name);
+            managed["WorldGenSize"] = "6144";
         }
-        return m;
+        return managed;
     }
 
     public override void ApplyConfig(Instances.Instance instance) =>
