@@ -52,9 +52,8 @@ public sealed class UnturnedGame : ConfiguredGame
         // Before the master is downloaded there is no Maps folder, so the fixed PEI entry is
         // offered. An existing but empty folder yields an empty list instead.
         if (!Directory.Exists(dir)) return KnownMaps;
-        var maps = Directory.EnumerateDirectories(dir).Select(Path.GetFileName).OfType<string>()
+        return Directory.EnumerateDirectories(dir).Select(Path.GetFileName).OfType<string>()
             .Where(n => n != "Tutorial").Order().Select(n => new MapInfo(n, n)).ToList();
-        return maps;
     }
 
     // le jeu écoute en UDP sur le port de jeu et sur le port suivant (2 ports réservés)
