@@ -14,7 +14,7 @@ public sealed class StarRuptureGame : GameDefinition
     // port 30020 en TCP ("Remote Control" dans UE) qui n'est PAS modifiable en ligne de commande :
     // deux instances se battraient pour ce port 30020.
     private const int FirstGamePort = 7777;
-    private const int MaxInstances = 100;
+    private const int SlotsTried = 100;
 
     public override string Id => "starrupture";
     public override string Name => "StarRupture";
@@ -58,7 +58,7 @@ public sealed class StarRuptureGame : GameDefinition
     public override PortSet NextPorts(IReadOnlyList<Instance> existing)
     {
         var used = PortsInUse(existing);
-        for (var n = 0; n < MaxInstances; n++)
+        for (var n = 0; n < SlotsTried; n++)
         {
             var set = new PortSet(FirstGamePort + n, 0, 0);
             if (OwnedPorts(set).All(p => !used.Contains(p.Port)) &&
