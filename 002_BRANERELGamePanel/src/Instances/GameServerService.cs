@@ -408,7 +408,7 @@ public sealed partial class GameServerService
             Directory.CreateDirectory(draft.Path);
             // DeleteAsync checks for this marker before removing files, so a folder without it is
             // never deleted when an instance is removed.
-            await File.WriteAllTextAsync(Path.Combine(draft.Path, ".branerel-instance"),
+            await File.WriteAllTextAsync(Path.Combine(draft.Path, InstanceFiles.Marker),
                 "Dossier géré par BRANEREL GamePanel.\n", ct);
 
             job.Log("Copie du serveur maître…");
@@ -562,7 +562,7 @@ public sealed partial class GameServerService
         _supervisor.Forget(instance.Id);
 
         // N'efface qu'un dossier marqué comme géré par le panel.
-        if (deleteFiles && File.Exists(Path.Combine(instance.Path, ".branerel-instance"))) await TryDeleteAsync(instance.Path);
+        if (deleteFiles && File.Exists(Path.Combine(instance.Path, InstanceFiles.Marker))) await TryDeleteAsync(instance.Path);
         return null;
     }
 
