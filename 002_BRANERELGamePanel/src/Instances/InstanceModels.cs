@@ -1,9 +1,9 @@
 namespace BRANEREL.GamePanel.Instances;
 
 /// <summary>
-/// A példány létrehozásának request-teste.
-/// `Game`, `MasterDir` és `AdminPassword` opcionálisak, alapból null.
-/// `AcceptTerms` alapból false.
+/// Corps de la requête de création d'une instance.
+/// `Game`, `MasterDir` et `AdminPassword` sont facultatifs, null par défaut.
+/// `AcceptTerms` vaut false par défaut.
 /// </summary>
 public sealed record CreateInstanceRequest(
     string Name,
@@ -18,9 +18,9 @@ public sealed record CreateInstanceRequest(
     string? AdminPassword = null);
 
 /// <summary>
-/// A példány módosításának request-teste.
-/// Minden mező opcionális: a client csak azt küldi, amit módosítani akar,
-/// a null érték változatlanul hagyja az adott mezőt.
+/// Corps de la requête de modification d'une instance.
+/// Tous les champs sont facultatifs : le client n'envoie que ce qu'il veut changer,
+/// et une valeur null laisse le champ tel quel.
 /// </summary>
 public sealed record UpdateInstanceRequest(
     string? Name,
@@ -36,7 +36,7 @@ public sealed record UpdateInstanceRequest(
     string? Map = null);
 
 /// <summary>
-/// A módosítás eredménye: `Error` és `Warning` opcionális üzenetek a
-/// módosított példány mellett.
+/// Résultat d'une modification : `Error` et `Warning` sont des messages facultatifs,
+/// à côté de l'instance modifiée.
 /// </summary>
 public sealed record UpdateResult(string? Error, Instance Instance, string? Warning);
